@@ -1,0 +1,8 @@
+using System;
+
+namespace ParkingCapture;
+
+public class AuthExpiredException : Exception
+{
+    public AuthExpiredException(string message) : base(message) { }
+}
