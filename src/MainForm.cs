@@ -5,7 +5,7 @@ namespace ParkingCapture;
 /// </summary>
 public partial class MainForm : Krypton.Toolkit.KryptonForm
 {
-    public const string WebUrl = "https://parking.example";
+    public static readonly string WebUrl = Environment.GetEnvironmentVariable("PARKING_SERVER_URL") ?? "https://parking.example";
 
     // 항상 웹 서버에 접속(WebUrl). 서버 주소 입력칸은 숨김(값은 WebUrl로 유지).
     private AppConfig _cfg = ConfigStore.Load();
@@ -47,7 +47,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
         Log("💡 목록에서 카메라를 선택하면 편집·삭제·폴리곤 편집·지금 캡처 버튼이 활성화됩니다. (선택 전에는 비활성)");
         Shown += async (_, _) =>
         {
-            await UpdateChecker.CheckInteractiveAsync(this, _cfg.ServerBaseUrl, Log, interactive: false);
+            await UpdateChecker.CheckInteractiveAsync(this, _cfg.ServerBaseUrl, Log, manual: false);
             await EnsureLoggedInAsync();
         };
     }
@@ -164,7 +164,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
     {
         btnUpdate.Enabled = false;
         Log("수동 업데이트 확인 중…");
-        try { await UpdateChecker.CheckInteractiveAsync(this, _cfg.ServerBaseUrl, Log, interactive: true); }
+        try { await UpdateChecker.CheckInteractiveAsync(this, _cfg.ServerBaseUrl, Log, manual: true); }
         catch (Exception ex) { Log($"업데이트 확인 실패: {ex.Message}"); }
         finally { btnUpdate.Enabled = true; }
     }

@@ -36,7 +36,7 @@ public sealed class FtpService
         var services = new ServiceCollection();
         services.AddFtpServer(b => b.UseDotNetFileSystem());
         services.AddSingleton<IMembershipProvider>(new ConfigMembership(_cfg));
-        services.AddSingleton<IAccountDirectoriesQuery, RootPerUserAccountDirectoryQuery>();
+        services.AddSingleton<FubarDev.FtpServer.FileSystem.IAccountDirectoryQuery, RootPerUserAccountDirectoryQuery>();
         services.Configure<DotNetFileSystemOptions>(o => o.RootPath = _root);
         services.Configure<FtpServerOptions>(o => { o.ServerAddress = "0.0.0.0"; o.Port = _cfg.FtpPort; });
         _provider = services.BuildServiceProvider();

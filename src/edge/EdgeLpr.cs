@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
+using Size = OpenCvSharp.Size;
 using System.Text;
 using System.Text.RegularExpressions;
 

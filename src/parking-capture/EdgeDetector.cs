@@ -1,6 +1,8 @@
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
+using Point = OpenCvSharp.Point;
+using Size = OpenCvSharp.Size;
 using OpenCvSharp.Dnn;
 using System.Runtime.InteropServices;
 
@@ -237,7 +239,7 @@ public sealed class EdgeDetector : IDisposable
 
     // ---------------- 차량 박스(완전포함 제외) ----------------
     /// Python detect_edge._detect 를 C#으로 재현 — 신뢰도 이상 박스 반환
-    public List<VehicleBox> DetectVehicles(Mat colorFrame, double minConf)
+    public List<VehicleBox> DetectVehicles(Mat colorFrame, double minConf = 0.25)
     {
         var res = new List<VehicleBox>();
         foreach (var d in InferDedupe(colorFrame))

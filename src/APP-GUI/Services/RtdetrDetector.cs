@@ -6,6 +6,8 @@ using System.Runtime.InteropServices;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
+using Point = OpenCvSharp.Point;
+using Size = OpenCvSharp.Size;
 
 namespace ParkingCapture;
 
