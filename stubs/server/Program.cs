@@ -3,7 +3,10 @@
 // keeps all state in memory, and is seeded from seed.json beside it (or --data PATH). Always bound to 127.0.0.1.
 //   dotnet run --project stubs/server -- --urls http://127.0.0.1:8000 [--data seed.json]
 //                                        [--update-dir DIR] [--update-version X.Y.Z]
-// Errors answer FastAPI-style {"detail": "..."}.
+// Without --urls it listens on 127.0.0.1:8000. Relative --data/--update-dir paths are taken from the working
+// directory (under `dotnet run` that is stubs/server); the seed's update.dir is taken from the data file's folder.
+// Update folder: its files (except VERSION) are the payload; the version is its VERSION file, else --update-version,
+// else the seed's update.version. Errors answer FastAPI-style {"detail": "..."}.
 using System.IO.Compression;
 using System.Reflection;
 using System.Security.Cryptography;
