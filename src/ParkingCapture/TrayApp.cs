@@ -103,18 +103,13 @@ public sealed class TrayApp : ApplicationContext
         base.ExitThreadCore();
     }
 
-    /// <summary>service.log 보기: 끝부분을 읽어 표시하고 1초마다 새로 붙은 내용을 이어 붙인다(tail -f).</summary>
+    /// <summary>service.log 보기: 내용을 표시하고 1초마다 새로 붙은 줄을 이어 붙인다(tail -f).</summary>
     private sealed class LogViewerForm : Form
     {
-        private const int InitialTailBytes = 512 * 1024;   // 처음에는 마지막 512KB만
-        private const int MaxChars = 2_000_000;            // 텍스트 상자 최대 길이(넘으면 앞부분 정리)
         private readonly string _path;
         private readonly TextBox _box;
         private readonly System.Windows.Forms.Timer _timer = new() { Interval = 1000 };
-        private static readonly Encoding Utf8 = new UTF8Encoding(false);
-        private readonly Decoder _dec = Utf8.GetDecoder();   // 읽기 경계에서 잘린 한글(멀티바이트) 보존
-        private long _pos = -1;
-        private bool _skipPartialLine;
+        private long _pos;
 
         public LogViewerForm(string path)
         {
@@ -139,45 +134,14 @@ public sealed class TrayApp : ApplicationContext
         {
             try
             {
-                var fi = new FileInfo(_path);
-                if (!fi.Exists)
-                {
-                    if (_pos != 0) { _box.Text = $"(아직 로그가 없습니다 — 서비스가 기록을 시작하면 여기에 표시됩니다: {_path}){Environment.NewLine}"; _pos = 0; }
-                    return;
-                }
-                if (_pos < 0 || fi.Length < _pos)   // 처음 열 때 / 로그가 새로 시작(잘림)됨
-                {
-                    if (_pos > 0) _box.AppendText($"{Environment.NewLine}--- 로그 파일이 새로 시작됨 ---{Environment.NewLine}");
-                    _pos = Math.Max(0, fi.Length - InitialTailBytes);
-                    _skipPartialLine = _pos > 0;
-                    _dec.Reset();
-                }
-                if (_pos == 0 && _box.Text.StartsWith("(아직 로그가")) _box.Clear();
-                if (fi.Length == _pos) return;
-
-                var sb = new StringBuilder();
-                using (var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
-                {
-                    fs.Seek(_pos, SeekOrigin.Begin);
-                    var buf = new byte[64 * 1024];
-                    var chars = new char[Utf8.GetMaxCharCount(buf.Length)];
-                    int n;
-                    while ((n = fs.Read(buf, 0, buf.Length)) > 0)
-                        sb.Append(chars, 0, _dec.GetChars(buf, 0, n, chars, 0));
-                    _pos = fs.Position;
-                }
-                string text = sb.ToString();
-                if (_skipPartialLine)   // 중간부터 읽었으면 잘린 첫 줄은 버림
-                {
-                    int nl = text.IndexOf('\n');
-                    if (nl < 0) return;
-                    text = text[(nl + 1)..];
-                    _skipPartialLine = false;
-                }
-                text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
-                if (_box.TextLength + text.Length > MaxChars)
-                    _box.Text = _box.Text[Math.Min(_box.TextLength, _box.TextLength + text.Length - MaxChars / 2)..];
-                _box.AppendText(text);
+                if (!File.Exists(_path)) { _box.Text = $"(아직 로그가 없습니다 — 서비스가 기록을 시작하면 여기에 표시됩니다: {_path})"; _pos = -1; return; }
+                using var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                if (_pos < 0 || fs.Length < _pos) { _box.Clear(); _pos = 0; }   // 처음 생김 / 로그가 새로 시작됨
+                if (fs.Length == _pos) return;
+                fs.Seek(_pos, SeekOrigin.Begin);
+                var buf = new byte[fs.Length - _pos];
+                _pos += fs.Read(buf, 0, buf.Length);
+                _box.AppendText(Encoding.UTF8.GetString(buf).Replace("\r\n", "\n").Replace("\n", "\r\n"));
             }
             catch (Exception ex) { Text = "서비스 로그 — 읽기 실패: " + ex.Message; }
         }
