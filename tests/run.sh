@@ -4,7 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build ParkingCapture.sln
-export PATH="$PWD/stubs/bin:$PATH" PARKING_SERVER_URL="http://127.0.0.1:8000"
+# DESKTOP_SESSION=KDE: Mono WinForms가 GTK2를 읽어 들이지 않게 함(OpenCvSharpExtern의 GTK3와 한 프로세스에 섞이면 중단됨)
+export PATH="$PWD/stubs/bin:$PATH" PARKING_SERVER_URL="http://127.0.0.1:8000" DESKTOP_SESSION=KDE
 export SC_STATE_DIR="$(mktemp -d)" STUB_LOG="$(mktemp)"
 pids=()
 export PARKING_BROKER_DIR="$SC_STATE_DIR/broker"

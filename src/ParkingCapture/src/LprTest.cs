@@ -290,6 +290,7 @@ namespace ParkingCapture
                 Console.WriteLine("\n결과 저장: " + txt);
             }
             catch { }
+            if (!pause) return;
             Console.WriteLine("\n[Enter] 키로 종료");
             try { Console.ReadLine(); } catch { }
         }
