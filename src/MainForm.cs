@@ -355,7 +355,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
 
     private void btnSaveUrl_Click(object? sender, EventArgs e)
     {
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(WebUrl) { UseShellExecute = true }); }
+        try { MonoShell.Open(WebUrl); }
         catch (Exception ex) { Log($"웹페이지 열기 실패: {ex.Message}"); }
     }
 

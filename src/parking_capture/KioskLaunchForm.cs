@@ -44,7 +44,7 @@ public class KioskLaunchForm : KryptonForm
             var merchant = txtMerchant.Text.Trim();
             var tok = await new ServerClient(_serverUrl).IssueKioskTokenAsync(_userToken, lot.Id, minutes, merchant);
             var url = _serverUrl + "/kiosk#t=" + Uri.EscapeDataString(tok.Token);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
+            MonoShell.Open(url);
             SetStatus($"'{tok.LotName}' 키오스크를 브라우저로 열었습니다 (무료 {tok.FreeMinutes}분).", false);
             DialogResult = DialogResult.OK;
         }
