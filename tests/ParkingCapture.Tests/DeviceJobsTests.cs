@@ -17,9 +17,9 @@ public class DeviceJobsTests
     static readonly string Dir = AppContext.BaseDirectory;
 
     // 프로그램의 async 코드는 ConfigureAwait 없이 await 한다 — 폼이 남긴 WinForms 컨텍스트를 피해 풀에서 기다린다
-    static T Await<T>(Func<Task<T>> f) => Task.Run(f).GetAwaiter().GetResult();
+    internal static T Await<T>(Func<Task<T>> f) => Task.Run(f).GetAwaiter().GetResult();
 
-    static bool Until(Func<bool> ok, double sec, bool pump = false)
+    internal static bool Until(Func<bool> ok, double sec, bool pump = false)
     {
         var sw = Stopwatch.StartNew();
         while (sw.Elapsed.TotalSeconds < sec) { if (pump) WF.Application.DoEvents(); if (ok()) return true; Thread.Sleep(pump ? 20 : 100); }
@@ -74,7 +74,7 @@ public class DeviceJobsTests
     }
 
     // ---- 그림: 24비트 BMP (tests/models/make_models.py 머리말의 규칙: 어두운 바탕, 빨간 차, 흰 번호판)
-    sealed class Pic(int w, int h)
+    internal sealed class Pic(int w, int h)
     {
         readonly byte[] _bgr = Enumerable.Repeat((byte)30, w * h * 3).ToArray();
 
