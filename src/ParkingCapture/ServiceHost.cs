@@ -34,7 +34,7 @@ public static class ServiceHost
         const string Asm = ", Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
         try
         {
-            if (!TrayLauncher.IsMono || Environment.OSVersion.Platform != PlatformID.Unix) return false;
+            if (!MonoNativeLoad.MonoUnix) return false;
             var sigType = Type.GetType("Mono.Unix.UnixSignal" + Asm);
             var numType = Type.GetType("Mono.Unix.Native.Signum" + Asm);
             if (sigType == null || numType == null) return false;

@@ -15,10 +15,13 @@ internal static class MonoNativeLoad
 {
     private const int RTLD_LAZY = 1, RTLD_DEEPBIND = 8;
 
+    /// <summary>Mono로 리눅스(유닉스)에서 실행 중인지.</summary>
+    internal static bool MonoUnix => Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform == PlatformID.Unix;
+
     [ModuleInitializer]
     internal static void Init()
     {
-        if (Type.GetType("Mono.Runtime") == null || Environment.OSVersion.Platform != PlatformID.Unix) return;
+        if (!MonoUnix) return;
         var lib = Path.Combine(Path.GetDirectoryName(typeof(MonoNativeLoad).Assembly.Location)!, "libOpenCvSharpExtern.so");
         if (!File.Exists(lib)) return;
         using (new Bitmap(1, 1)) { }              // libgdiplus + 시스템 libjpeg 먼저
@@ -34,7 +37,7 @@ internal static class MonoShell
     /// <summary>기본 브라우저로 주소 열기(Windows: 셸 실행, Mono: xdg-open).</summary>
     public static void Open(string url)
     {
-        if (Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform == PlatformID.Unix)
+        if (MonoNativeLoad.MonoUnix)
             Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false })?.Dispose();
         else
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
