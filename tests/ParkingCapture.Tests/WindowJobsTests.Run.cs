@@ -88,6 +88,7 @@ public sealed partial class WindowJobsTests
                 var bad = await Assert.ThrowsAsync<Exception>(() => (Task<string>)Static("DownloadAsync", url, info));
                 Assert.Contains("체크섬 불일치", bad.Message);
             }, d => { if (d.Text == "업데이트") d.DialogResult = DialogResult.Yes; });
+            Assert.True(DeviceJobsTests.Until(() => StubLogSince(mark).Contains("----- end -----"), 10));   // 대역 프로세스는 따로 돈다
             var log = StubLogSince(mark);                                               // 교체 배치는 cmd.exe 대역이 받아 기록만
             Assert.Contains("apply_update.bat", log);
             Assert.Contains($"xcopy /E /Y /I \"{Path.Combine(stage, "staging")}\\*\"", log);

@@ -1,5 +1,6 @@
 // 창 작업(issue 7): MainForm과 그 대화상자를 실제 처리기로 돌려 서버 스탠드인(run.sh가 띄움)에 반영되는지 본다.
 // 모달 창(대화상자·메시지 상자)은 UI 타이머가 answer로 답한다. config.json과 서버의 담당 IP는 테스트 뒤 되돌린다.
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using WinTimer = System.Windows.Forms.Timer;
 
@@ -181,6 +182,7 @@ public sealed partial class WindowJobsTests : IDisposable
             Click(f, "btnKiosk_Click");
             await Until(() => Text(f, "txtLog").Contains("키오스크를 브라우저로 열었습니다") || failed != null, "키오스크");
             Assert.Null(failed);
+            await Until(() => Regex.IsMatch(StubLogSince(mark), @"xdg-open .*127\.0\.0\.1:8000/kiosk\\?#t=[0-9a-f]{48}"), "브라우저 열기", 10);
         }, d =>
         {
             if (d is not KioskLaunchForm k) return;
@@ -194,7 +196,6 @@ public sealed partial class WindowJobsTests : IDisposable
             else if (Get<Control>(k, "btnOpen").Enabled) { failed = Text(k, "lblStatus"); k.DialogResult = DialogResult.Cancel; }
         });
         Assert.Equal("'역삼 공영주차장' 키오스크를 브라우저로 열었습니다 (무료 45분).", Text(kiosk!, "lblStatus"));
-        Assert.Matches(@"xdg-open .*127\.0\.0\.1:8000/kiosk\\?#t=[0-9a-f]{48}", StubLogSince(mark));
     }
 
     [Fact]
