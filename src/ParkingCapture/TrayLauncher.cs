@@ -14,8 +14,6 @@ public static class TrayLauncher
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     private const string RunValue = "ParkingCaptureTray";
 
-    internal static bool IsMono => Type.GetType("Mono.Runtime") != null;
-
     /// <summary>이 프로그램 exe 경로(Mono에서도 mono 바이너리가 아닌 ParkingCapture.exe).</summary>
     internal static string ExePath =>
         System.Reflection.Assembly.GetEntryAssembly()?.Location is { Length: > 0 } p ? p : Path.Combine(AppContext.BaseDirectory, "ParkingCapture.exe");
@@ -23,7 +21,7 @@ public static class TrayLauncher
     /// <summary>이 exe를 주어진 인수로 새 프로세스로 띄운다(Mono면 mono "exe" 인수).</summary>
     internal static Process? StartSelf(string args)
     {
-        var psi = IsMono
+        var psi = MonoNativeLoad.MonoUnix
             ? new ProcessStartInfo("mono", $"\"{ExePath}\" {args}".TrimEnd())
             : new ProcessStartInfo(ExePath, args);
         psi.UseShellExecute = false;
@@ -45,7 +43,7 @@ public static class TrayLauncher
         {
             using var k = Registry.CurrentUser.CreateSubKey(RunKey);
             if (k == null) return;
-            if (enable) k.SetValue(RunValue, (IsMono ? $"mono \"{ExePath}\"" : $"\"{ExePath}\"") + " --tray");
+            if (enable) k.SetValue(RunValue, (MonoNativeLoad.MonoUnix ? $"mono \"{ExePath}\"" : $"\"{ExePath}\"") + " --tray");
             else if (k.GetValue(RunValue) != null) k.DeleteValue(RunValue, false);
         }
         catch (Exception ex) { FileLog.Write("[트레이] 자동실행 " + (enable ? "등록" : "해제") + " 실패: " + ex.Message); }

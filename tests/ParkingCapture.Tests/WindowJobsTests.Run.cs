@@ -87,8 +87,8 @@ public sealed partial class WindowJobsTests
                 info.Sha256 = new string('0', 64);
                 var bad = await Assert.ThrowsAsync<Exception>(() => (Task<string>)Static("DownloadAsync", url, info));
                 Assert.Contains("체크섬 불일치", bad.Message);
+                await Until(() => StubLogSince(mark).Contains("----- end -----"), "교체 배치 기록", 10);   // 대역 프로세스는 따로 돈다
             }, d => { if (d.Text == "업데이트") d.DialogResult = DialogResult.Yes; });
-            Assert.True(DeviceJobsTests.Until(() => StubLogSince(mark).Contains("----- end -----"), 10));   // 대역 프로세스는 따로 돈다
             var log = StubLogSince(mark);                                               // 교체 배치는 cmd.exe 대역이 받아 기록만
             Assert.Contains("apply_update.bat", log);
             Assert.Contains($"xcopy /E /Y /I \"{Path.Combine(stage, "staging")}\\*\"", log);
