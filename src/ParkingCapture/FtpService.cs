@@ -41,7 +41,7 @@ public sealed class FtpService
         services.Configure<FtpServerOptions>(o => { o.ServerAddress = "0.0.0.0"; o.Port = _cfg.FtpPort; });
         _provider = services.BuildServiceProvider();
         _host = _provider.GetRequiredService<IFtpServerHost>();
-        _host.StartAsync(CancellationToken.None).GetAwaiter().GetResult();
+        Task.Run(() => _host.StartAsync(CancellationToken.None)).GetAwaiter().GetResult();
 
         foreach (var dir in cams.Select(HomeDir).Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase))
         {

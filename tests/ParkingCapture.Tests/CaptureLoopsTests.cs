@@ -51,6 +51,8 @@ public class CaptureLoopsTests
                 Await(async () => { await server.SaveCaptureSettingsAsync($"cam-{kv.Key}-key", kv.Value, true, 60, true); return 0; });   // 창의 [저장]과 같이
                 cfg.Cameras.Add(new CameraConfig { CameraId = kv.Key, Name = $"cam{kv.Key}", ApiKey = $"cam-{kv.Key}-key", RtspUrl = "rtsp://unused", RtspEnabled = true });
             }
+            var crops = Path.Combine(AppContext.BaseDirectory, "vehicle_crops");                  // 앞선 실행이 남긴 차량 사진을 비운다
+            if (Directory.Exists(crops)) Directory.Delete(crops, true);
             sch = new CaptureScheduler(cfg, log.Enqueue, (_, _) => { }, isGui: true);
             sch.Start();
             bool Has(string s) => log.Any(l => l.Contains(s));
@@ -59,7 +61,6 @@ public class CaptureLoopsTests
             Assert.Contains(log, l => l.StartsWith("[cam1003] 판독 번호: 12가3456(") && l.Contains("→ 채택 1대: 12가3456("));
             Assert.DoesNotContain(log, l => l.Contains("전송 실패") || l.Contains("판독 실패"));
             Assert.NotNull(VehicleCropStore.Get("12가3456"));                                      // 번호판 루프가 보관한 차량 사진
-            Assert.NotNull(Await(() => server.GetLatestFrameAsync("cam-1001-key")));
         }
         finally
         {

@@ -3,14 +3,11 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Microsoft.Win32;
 using WF = System.Windows.Forms;
 
 namespace ParkingCapture.Tests;
 
-// 장치 쪽 작업: MQTT 원격 명령, FTP 수신(서비스), 게이트 출력, 서비스·트레이, lpr-test, 편집기 검출, FTP 설정.
-// 이 프로세스에서는 OpenCV로 JPEG/PNG를 다루지 않는다: WinForms(libgdiplus)가 먼저 올린 시스템 libjpeg/libpng에
-// OpenCvSharpExtern이 묶여 프로세스가 죽는다(OpenCvJpeg_AfterWindowIsUp 참고). 그림은 BMP로 직접 쓴다.
+// 장치 쪽 작업: MQTT 원격 명령, 게이트 출력, 트레이 단일 실행, lpr-test, 편집기 검출, FTP 설정. 그림은 BMP로 직접 쓴다.
 public class DeviceJobsTests
 {
     static readonly string Url = TestEnv.ServerUrl;
@@ -26,7 +23,7 @@ public class DeviceJobsTests
         return ok();
     }
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -153,76 +150,6 @@ public class DeviceJobsTests
             Assert.DoesNotContain(log, l => l.Contains("서버 신호 처리 오류"));
         }
         finally { Task.Run(sched.StopAsync).Wait(30_000); }
-    }
-
-    // ================================================================ 서비스 설치·시작·중지·제거, --service 의 FTP 수신, 트레이 자동시작
-    [Fact]
-    public void Service_ScLifecycle_ServiceModeReceivesFtpFrame_AndTrayAutostart()
-    {
-        const string key = "cam-1003-key";
-        int port = FreePort();
-        string cfgPath = Path.Combine(ConfigStore.Dir, "config.json"), svcLog = Path.Combine(ConfigStore.Dir, "service.log");
-        byte[]? savedCfg = File.Exists(cfgPath) ? File.ReadAllBytes(cfgPath) : null;
-        long from = File.Exists(svcLog) ? new FileInfo(svcLog).Length : 0;
-        string Added()
-        {
-            using var fs = new FileStream(svcLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = from };
-            return new StreamReader(fs).ReadToEnd();
-        }
-        void Put(string file, string pass, byte[] data)
-        {
-            var req = (FtpWebRequest)WebRequest.Create($"ftp://127.0.0.1:{port}/{file}");
-            req.Method = WebRequestMethods.Ftp.UploadFile;
-            req.Credentials = new NetworkCredential("1003", pass);
-            req.Timeout = 15_000;
-            using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
-            using (req.GetResponse()) { }
-        }
-        var before = Await(() => new ServerClient(Url).GetLatestFrameAsync(key));
-
-        // 창이 저장하는 설정: FTP로 받는 카메라 1대 (서비스는 이 설정을 읽는다)
-        ConfigStore.Save(new AppConfig
-        {
-            ServerBaseUrl = Url, FtpPort = port,
-            Cameras = { new CameraConfig { CameraId = 1003, Name = "1층 번호판", ApiKey = key, FtpEnabled = true, FtpPassword = "ftp-1003-pw" } },
-        });
-        try
-        {
-            Assert.Equal(ServiceControl.SvcState.NotInstalled, ServiceControl.Status());
-            ServiceControl.Install();
-            try
-            {
-                Assert.Equal(ServiceControl.SvcState.Stopped, ServiceControl.Status());
-                ServiceControl.Start();
-                Assert.Equal(ServiceControl.SvcState.Running, ServiceControl.Status());
-                Assert.True(Until(() => Added().Contains($"[FTP] 서버 :{port}"), 30), "service.log: " + Added());
-
-                Assert.Throws<WebException>(() => Put("bad.jpg", "wrong", new byte[] { 1 }));
-                string shot = $"shot_{DateTime.UtcNow.Ticks}.jpg";
-                Put(shot, "ftp-1003-pw", new Pic(352, 198).Car(100, 50, 150, 100).Bmp());
-                Assert.True(Until(() => Added().Contains("[FTP] 수신 1층 번호판 ← " + shot) && Added().Contains("[1층 번호판] 사진 전송 완료"), 30), "service.log: " + Added());
-                var after = Await(() => new ServerClient(Url).GetLatestFrameAsync(key));
-                Assert.True(after is [0xFF, 0xD8, ..] && (before == null || !after.SequenceEqual(before)), "server has no new JPEG frame");
-
-                ServiceControl.Stop();
-                Assert.True(Until(() => ServiceControl.Status() == ServiceControl.SvcState.Stopped, 40));
-                Assert.Contains("[서비스] 종료", Added());
-            }
-            finally { ServiceControl.Uninstall(); }
-            Assert.Equal(ServiceControl.SvcState.NotInstalled, ServiceControl.Status());
-            Assert.Equal("서비스가 설치되어 있지 않습니다.", Assert.Throws<InvalidOperationException>(ServiceControl.Start).Message);
-        }
-        finally
-        {
-            if (savedCfg != null) File.WriteAllBytes(cfgPath, savedCfg); else File.Delete(cfgPath);
-        }
-
-        const string runKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
-        object? RunEntry() { using var k = Registry.CurrentUser.OpenSubKey(runKey); return k?.GetValue("ParkingCaptureTray"); }
-        TrayLauncher.SetAutostart(true);
-        Assert.Equal($"mono \"{TrayLauncher.ExePath}\" --tray", RunEntry());
-        TrayLauncher.SetAutostart(false);
-        Assert.Null(RunEntry());
     }
 
     // ================================================================ 게이트 출력 (설정 창 + 허용/거부 시험)
@@ -404,17 +331,6 @@ public class DeviceJobsTests
             int cap = spaces.Sum(s => s.Capacity);
             Assert.Equal($"검출 완료 — 차량 1대 · 점유 1/{cap}면 (가용 {cap - 1})", status.Text);
         });
-    }
-
-    // 창이 뜬 프로세스(MainForm)에서 OpenCV로 JPEG을 만든다 — [지금 촬영]과 같은 경로
-    [Fact]
-    public void OpenCvJpeg_AfterWindowIsUp()
-    {
-        var img = Path.Combine(Path.GetTempPath(), "after-window.bmp");
-        File.WriteAllBytes(img, new Pic(64, 48).Car(8, 8, 30, 20).Bmp());
-        using (var f = new WF.Form()) { f.Show(); WF.Application.DoEvents(); }
-        using var shot = FrameCapture.Capture(img);   // [지금 촬영]과 같은 경로: 컬러 원본 + 그레이 JPEG
-        Assert.Equal(new byte[] { 0xFF, 0xD8 }, shot.JpegGray.Take(2));
     }
 
     // ================================================================ FTP 설정 창

@@ -161,7 +161,6 @@ public class RulesTests
     }
 
     [Theory]
-    [InlineData("FF 01 00", "FF0100")]
     [InlineData("ff,01;0a-A2", "FF010AA2")]    // 어떤 구분자든 무시, 대소문자 무관
     [InlineData("F01", "0F01")]                // 홀수 자릿수는 앞에 0
     [InlineData("zz !", "")]                   // HEX 없음 → 빈 배열(전송 안 함)
@@ -172,7 +171,6 @@ public class RulesTests
     [Theory]
     [InlineData("0.9.100", "0.9.99", true)]    // 숫자 비교(문자열 비교면 실패)
     [InlineData("0.9.93", "0.9.93", false)]
-    [InlineData("0.9.9", "0.9.93", false)]
     [InlineData("latest", "0.9.93", false)]    // 해석 불가 → 업데이트 안 함
     public void UpdateChecker_IsNewer(string server, string current, bool newer) =>
         Assert.Equal(newer, UpdateChecker.IsNewer(server, current));

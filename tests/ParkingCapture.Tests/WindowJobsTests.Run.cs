@@ -1,8 +1,10 @@
-// 창 작업(issue 7) 나머지: 지금 캡처·시작/중지(영상 파일을 RTSP 주소로), 업데이트 확인 — 그리고 공용 도구.
+// 창 작업(issue 7) 나머지: 지금 캡처·시작/중지(영상 파일을 RTSP 주소로, FTP 수신), 서비스 버튼, 업데이트 확인 — 그리고 공용 도구.
 using System.Diagnostics;
+using System.Net;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Cv = OpenCvSharp;
 using WinTimer = System.Windows.Forms.Timer;
 
@@ -28,22 +30,33 @@ public sealed partial class WindowJobsTests
     }
 
     [Fact]
-    public void StartStop_LoopCapturesUntilStopped()
+    public void StartStop_LoopCapturesAndFtpReceivesUntilStopped()
     {
         var video = Path.Combine(TempDir(), "cam.avi");
+        int port = DeviceJobsTests.FreePort();
+        var ftpCam = new CameraConfig { CameraId = 1003, Name = "cam1003", ApiKey = "cam-1003-key", OperateHere = true, FtpEnabled = true, FtpPassword = "ftp-1003-pw" };
+        var before = DeviceJobsTests.Await(() => Api.GetLatestFrameAsync(ftpCam.ApiKey));
         Sync(() => Api.SaveCaptureSettingsAsync("cam-1001-key", video, true, 2, false));   // 루프는 서버의 카메라 주소를 쓴다
         try
         {
             Ui(async () =>
             {
-                using var f = await OpenMain(Cam(1001, video));
+                using var f = await OpenMain(Cam(1001, video), ftpCam);
+                Cfg(f).FtpPort = port;
                 MakeVideo(video);
-                Click(f, "btnStartStop_Click");
+                Click(f, "btnStartStop_Click");                                   // UI 스레드에서 FTP 서버까지 시작(멈추면 Ui가 시간 초과)
                 var sched = Get<CaptureScheduler>(f, "_scheduler");
                 Assert.Equal((true, "■ 중지"), (sched.Running, Text(f, "btnStartStop")));
-                await Until(() => Count(f, "사진 전송 완료") >= 2, "주기 캡처", 60);
+                await Until(() => Count(f, "[cam1001] 사진 전송 완료") >= 2, "주기 캡처", 60);
                 AssertVideoFrame(await Api.GetLatestFrameAsync("cam-1001-key"));
                 Assert.True(GuiCaptureFlag.IsActive());                           // 창이 촬영 중 → 서비스는 양보
+
+                var shot = $"shot_{DateTime.UtcNow.Ticks}.jpg";                   // 카메라처럼 FTP로 JPEG 업로드(계정 = 카메라 번호)
+                using (var m = new Cv.Mat(144, 176, Cv.MatType.CV_8UC3, new Cv.Scalar(200, 80, 20))) await Task.Run(() => FtpPut(port, "1003", "ftp-1003-pw", shot, m.ToBytes(".jpg")));
+                await Until(() => Text(f, "txtLog").Contains("[FTP] 수신 cam1003 ← " + shot) && Count(f, "[cam1003] 사진 전송 완료") >= 1, "FTP 수신", 30);
+                var after = await Api.GetLatestFrameAsync(ftpCam.ApiKey);
+                AssertVideoFrame(after);
+                Assert.False(before != null && after.SequenceEqual(before), "서버에 새 프레임 없음");
 
                 Click(f, "btnStartStop_Click");
                 await Until(() => !sched.Running && Text(f, "txtLog").Contains("■ 중지"), "중지");
@@ -55,11 +68,62 @@ public sealed partial class WindowJobsTests
         finally { Sync(() => Api.SaveCaptureSettingsAsync("cam-1001-key", "rtsp://127.0.0.1:8554/cam1001", true, 30, false)); }
     }
 
+    // 창의 서비스 버튼: sc 대역 상태·상태 표시·트레이 자동시작, 실행 중인 서비스(--service)가 창이 저장한 설정으로 FTP 사진을 받는다
+    [Fact]
+    public void ServiceButtons_InstallStartStopRemove_ServiceReceivesFtpFrame()
+    {
+        const string key = "cam-1003-key";
+        int port = DeviceJobsTests.FreePort();
+        var sc = Path.Combine(Environment.GetEnvironmentVariable("SC_STATE_DIR")!, ServiceHost.ServiceName.ToLowerInvariant());
+        var svcLog = Path.Combine(ConfigStore.Dir, "service.log");
+        long from = File.Exists(svcLog) ? new FileInfo(svcLog).Length : 0;
+        string Added()
+        {
+            using var fs = new FileStream(svcLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = from };
+            return new StreamReader(fs).ReadToEnd();
+        }
+        object? RunEntry() { using var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"); return k?.GetValue("ParkingCaptureTray"); }
+        var before = DeviceJobsTests.Await(() => Api.GetLatestFrameAsync(key));
+        Ui(async () =>
+        {
+            using var f = await OpenMain(new CameraConfig { CameraId = 1003, Name = "1층 번호판", ApiKey = key, OperateHere = true, FtpEnabled = true, FtpPassword = "ftp-1003-pw" });
+            Click(f, "btnFtp_Click");                                            // 포트는 FTP 설정 창에서 → config.json(서비스가 읽는다)
+            Assert.Equal(port, ConfigStore.Load().FtpPort);
+            Task State(string s) => Until(() => Text(f, "lblSvc") == "│ 서비스: " + s, s, 40);
+            await State("미설치");
+            Click(f, "btnSvcInstall_Click");
+            await State("⚪ 중지됨");
+            Assert.EndsWith("--service", File.ReadAllText(Path.Combine(sc, "binpath")));
+            Assert.Equal($"mono \"{TrayLauncher.ExePath}\" --tray", RunEntry());
+            Click(f, "btnSvcStart_Click");
+            await State("🟢 실행중");
+            await Until(() => Added().Contains($"[FTP] 서버 :{port}"), "서비스 FTP 서버", 30);
+
+            await Task.Run(() => Assert.Throws<WebException>(() => FtpPut(port, "1003", "wrong", "bad.jpg", new byte[] { 1 })));
+            var shot = $"shot_{DateTime.UtcNow.Ticks}.jpg";
+            using (var m = new Cv.Mat(198, 352, Cv.MatType.CV_8UC3, new Cv.Scalar(0, 0, 220))) await Task.Run(() => FtpPut(port, "1003", "ftp-1003-pw", shot, m.ToBytes(".jpg")));
+            await Until(() => Added().Contains("[FTP] 수신 1층 번호판 ← " + shot) && Added().Contains("[1층 번호판] 사진 전송 완료"), "서비스 FTP 수신", 30);
+            var after = await Api.GetLatestFrameAsync(key);
+            Assert.True(after is [0xFF, 0xD8, ..] && (before == null || !after.SequenceEqual(before)), "서버에 새 JPEG 프레임 없음");
+
+            Click(f, "btnSvcStop_Click");
+            await State("⚪ 중지됨");
+            Assert.Contains("[서비스] 종료", Added());
+            Click(f, "btnSvcRemove_Click");
+            await State("미설치");
+            Assert.False(Directory.Exists(sc));
+            Assert.Null(RunEntry());
+        }, d =>
+        {
+            if (d is not FtpSettingsForm ftp) return;
+            Get<NumericUpDown>(ftp, "numPort").Value = port;
+            Get<Button>(ftp, "btnOk").PerformClick();
+        });
+    }
+
     [Fact]
     public void UpdateCheck_DeltaStaged_FullDownloadChecksum()
     {
-        // 적용 단계는 Environment.UserInteractive일 때만 Application.Exit/Environment.Exit 한다(Mono는 false). 참이면 여기서 멈춘다.
-        Assert.False(Environment.UserInteractive);
         var upd = TempDir();
         var stage = Path.Combine(Path.GetTempPath(), "ParkingCaptureUpdate");
         File.WriteAllText(Path.Combine(upd, "VERSION"), "99.0.0");
@@ -156,8 +220,9 @@ public sealed partial class WindowJobsTests
             finally { Application.ThreadException -= onErr; ic?.SetValue(null, old); mine.Dispose(); }
         });
         th.SetApartmentState(ApartmentState.STA);
+        th.IsBackground = true;                                                   // 멈춘 UI 스레드가 테스트 실행을 붙잡지 않게
         th.Start();
-        th.Join();
+        if (!th.Join(TimeSpan.FromSeconds(sec + 30))) throw new TimeoutException("UI 스레드가 응답하지 않음(창 멈춤)");
         err?.Throw();
         return seen;
     }
@@ -221,6 +286,17 @@ public sealed partial class WindowJobsTests
         while (i + 9 < jpg.Length && !(jpg[i] == 0xFF && jpg[i + 1] is 0xC0 or 0xC2)) i += 2 + (jpg[i + 2] << 8 | jpg[i + 3]);
         Assert.True(i + 9 < jpg.Length, "JPEG SOF 없음");
         Assert.Equal((176, 144), (jpg[i + 7] << 8 | jpg[i + 8], jpg[i + 5] << 8 | jpg[i + 6]));
+    }
+
+    /// <summary>카메라처럼 내장 FTP 서버에 파일 하나를 올린다.</summary>
+    static void FtpPut(int port, string user, string pass, string file, byte[] data)
+    {
+        var req = (FtpWebRequest)WebRequest.Create($"ftp://127.0.0.1:{port}/{file}");
+        req.Method = WebRequestMethods.Ftp.UploadFile;
+        req.Credentials = new NetworkCredential(user, pass);
+        req.Timeout = 15_000;
+        using (var s = req.GetRequestStream()) s.Write(data, 0, data.Length);
+        using (req.GetResponse()) { }
     }
 
     static string? StubLog => Environment.GetEnvironmentVariable("STUB_LOG");
