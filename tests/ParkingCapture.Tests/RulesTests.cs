@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using CvRect = OpenCvSharp.Rect;
@@ -190,8 +189,7 @@ public class RulesTests
         Assert.Equal("주차장 카메라 불러오기 실패 (404): 주차장을 찾을 수 없습니다.", missing.Message);
 
         // HTML 오류 본문(다른 서버·잘못된 주소)과 5xx: 본문을 옮기지 않는다.
-        var tl = new TcpListener(IPAddress.Loopback, 0); tl.Start();
-        int port = ((IPEndPoint)tl.LocalEndpoint).Port; tl.Stop();
+        int port = DeviceJobsTests.FreePort();
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();

@@ -312,10 +312,7 @@ public sealed partial class WindowJobsTests
     /// <summary>업데이트 폴더를 내보내는 두 번째 서버 스탠드인(빈 포트).</summary>
     static (Process, string) StartServer(string updDir)
     {
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)l.LocalEndpoint).Port}";
-        l.Stop();
+        var url = $"http://127.0.0.1:{DeviceJobsTests.FreePort()}";
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "ParkingCapture.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
         var dll = Path.Combine(root, "stubs/server/bin/Debug/net10.0/server.dll");
