@@ -79,6 +79,7 @@ public sealed partial class WindowJobsTests
         long from = File.Exists(svcLog) ? new FileInfo(svcLog).Length : 0;
         string Added()
         {
+            if (!File.Exists(svcLog)) return "";                              // 새 PC: 서비스가 첫 줄을 쓰기 전
             using var fs = new FileStream(svcLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = from };
             return new StreamReader(fs).ReadToEnd();
         }
