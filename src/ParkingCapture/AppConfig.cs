@@ -47,7 +47,7 @@ public class CameraConfig
     public bool FtpEnabled { get; set; }           // FTP 업로드로 프레임 수신 (TS-X7C 외 폴백)
     // 엔진 FTP 서버 접속 크리덴셜 — ingest 매핑과 별개. FtpUser = CameraId 문자열.
     public string FtpPassword { get; set; } = "";  // 비어있으면 서버가 생성 후 자동 채움
-    public string FtpHomeDir { get; set; } = "";   // C#은 미사용 (Python용 하네스 디렉터리 호환)
+    public string FtpHomeDir { get; set; } = "";   // FTP 홈 폴더(비우면 ConfigStore.Dir/ftp/FtpUser)
     [System.Text.Json.Serialization.JsonIgnore]
     public string FtpUser => CameraId <= 0 ? "" : CameraId.ToString();
     // ===== UI 추출(AHEAD): 카메라 서버설정 ======================================

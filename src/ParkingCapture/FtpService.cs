@@ -1,7 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using FubarDev.FtpServer;
 using FubarDev.FtpServer.AccountManagement;
-using FubarDev.FtpServer.AccountManagement.Directories.RootPerUser;
+using FubarDev.FtpServer.AccountManagement.Directories;
+using FubarDev.FtpServer.FileSystem;
 using FubarDev.FtpServer.FileSystem.DotNet;
 using OpenCvSharp;
 using System.Collections.Concurrent;
@@ -13,7 +14,7 @@ namespace ParkingCapture;
 /// JPEG 업로드 → 홈 폴더 감시 → 도착 즉시 최신 1장만 분석하고 나머지 삭제.
 /// 같은 user 재업로드는 이전 처리 끝날 때까지 무시(바운스 리미트). 타임랩스 주기 캡처와 별개 동작.
 /// </summary>
-public sealed class FtpService
+public sealed class FtpService : IAccountDirectoryQuery
 {
     private readonly CaptureScheduler _sched;
     private readonly AppConfig _cfg;
@@ -27,6 +28,10 @@ public sealed class FtpService
 
     private string HomeDir(CameraConfig c) => string.IsNullOrWhiteSpace(c.FtpHomeDir) ? Path.Combine(_root, c.FtpUser) : c.FtpHomeDir;
 
+    // 계정 루트 = 그 카메라의 홈 폴더(감시하는 곳). 파일 시스템 루트(_root) 기준 상대 경로.
+    public IAccountDirectories GetDirectories(IAccountInformation a) => new GenericAccountDirectories(Path.GetRelativePath(_root,
+        HomeDir(_cfg.Cameras.First(c => c.FtpEnabled && c.OperateHere && c.FtpUser == a.FtpUser.Identity?.Name))));
+
     public void Start()
     {
         Directory.CreateDirectory(_root);
@@ -36,7 +41,7 @@ public sealed class FtpService
         var services = new ServiceCollection();
         services.AddFtpServer(b => b.UseDotNetFileSystem());
         services.AddSingleton<IMembershipProvider>(new ConfigMembership(_cfg));
-        services.AddSingleton<FubarDev.FtpServer.FileSystem.IAccountDirectoryQuery, RootPerUserAccountDirectoryQuery>();
+        services.AddSingleton<FubarDev.FtpServer.FileSystem.IAccountDirectoryQuery>(this);
         services.Configure<DotNetFileSystemOptions>(o => o.RootPath = _root);
         services.Configure<FtpServerOptions>(o => { o.ServerAddress = "0.0.0.0"; o.Port = _cfg.FtpPort; });
         _provider = services.BuildServiceProvider();

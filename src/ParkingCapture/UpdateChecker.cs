@@ -227,8 +227,12 @@ public static class UpdateChecker
         try { staging = await TryBuildDeltaStagingAsync(serverBaseUrl, info, log); }
         catch (Exception dEx) { log?.Invoke("[업데이트] 델타 실패(" + dEx.Message + ") — 전체 다운로드로 전환"); staging = null; }
         _applying = true; // 배치/종료 진행 중 재진입 차단
-        if (staging != null) ApplyStagingAndRestart(staging, info.Version, log, relaunch);
-        else ApplyAndRestart(await DownloadAsync(serverBaseUrl, info), info.Version, log, relaunch);
+        try
+        {
+            if (staging != null) ApplyStagingAndRestart(staging, info.Version, log, relaunch);
+            else ApplyAndRestart(await DownloadAsync(serverBaseUrl, info), info.Version, log, relaunch);
+        }
+        catch { _applying = false; throw; }   // 받기·체크섬·풀기 실패 → 다음 점검에서 다시
     }
 
     /// <summary>
@@ -346,7 +350,7 @@ public static class UpdateChecker
         sb.AppendLine($"rmdir /S /Q \"{staging}\" >nul 2>&1");
         sb.AppendLine($"rmdir /S /Q \"{backup}\" >nul 2>&1");
         sb.AppendLine("del \"%~f0\"");
-        System.IO.File.WriteAllText(bat, sb.ToString(), System.Text.Encoding.Default);
+        System.IO.File.WriteAllText(bat, sb.ToString(), System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));   // cmd는 OEM 코드 페이지로 읽음
 
         bool interactive = Environment.UserInteractive;
         bool requestAdmin = interactive && !IsElevated(); // 대화형이고 관리자 권한이 없으면 UAC 승격 요청

@@ -91,10 +91,9 @@ public static class ConfigStore
     {
         Directory.CreateDirectory(Dir);
         File.WriteAllText(FilePath, JsonSerializer.Serialize(cfg, Json.Opts));
-        GrantUsersModify(FilePath);   // 서비스(SYSTEM)도 읽어야 하므로 파일에 Users Modify를 명시
     }
 
-    internal static void GrantUsersModify(string path)   // GUI 플래그(GuiCapturing) 쓰기용 동일 적용
+    internal static void GrantUsersModify(string path)   // GUI 플래그(GuiCapturing) 쓰기용. config.json은 SYSTEM 서비스가 따르므로 Users 쓰기를 주지 않음
     {
         try
         {
@@ -147,7 +146,7 @@ public static class DeviceControl
             "sc delete ParkingCapture >nul 2>&1\n" +
             $"rmdir /S /Q \"{appDir}\" >nul 2>&1\n" +
             "del \"%~f0\"\n";
-        File.WriteAllText(batPath, script, System.Text.Encoding.Default);
+        File.WriteAllText(batPath, script, System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));   // cmd는 OEM 코드 페이지로 읽음
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + batPath + "\"")
         { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = work });
         log?.Invoke("원격 언인스톨을 실행합니다 — 앱을 종료합니다.");

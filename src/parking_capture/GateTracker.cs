@@ -100,8 +100,11 @@ public sealed class GateTracker
             //  이벤트 시점은 "뒤집힌 바로 프레임"(중심이 선을 넘어 관측된 즉시) — 이후 중심이
             //  미세 왕복해도 재교차 미발생(Counted). 중심이 s==0 밴드 안에 머문 프레임은
             //  교차로 보지 않고 직전 부호를 유지.
+            //  선분 판정: 이동(직전 중심→현재 중심)의 양쪽에 선분 두 끝점이 갈려야 선분 안에서 넘은 것.
+            double mx = cx2 - t.Cx, my = cy2 - t.Cy;
+            double e1 = mx * (_y1 - t.Cy) - my * (_x1 - t.Cx), e2 = mx * (_y2 - t.Cy) - my * (_x2 - t.Cx);
             bool counted = t.Counted;
-            if (!t.Counted && t.Side != 0 && s != 0 && s != t.Side)
+            if (!t.Counted && t.Side != 0 && s != 0 && s != t.Side && e1 * e2 <= 0)
             {
                 results.Add(new Crossing(s == _insideSide ? "in" : "out", box, t.Id));
                 t.Counted = true;

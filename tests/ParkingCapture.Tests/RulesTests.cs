@@ -28,7 +28,7 @@ public class RulesTests
         Assert.Empty(t.Matched);                                     // 센 트랙은 OCR 대상에서 빠짐
     }
 
-    // 교차는 같은 트랙이 선을 넘을 때만: maxDist 밖 점프·maxMissed 초과 후 재등장은 새 트랙.
+    // 교차는 같은 트랙이 선분을 넘을 때만: 선분 끝 바깥 통과는 아님, maxDist 밖 점프·maxMissed 초과 후 재등장은 새 트랙.
     [Fact]
     public void GateTracker_CrossingNeedsContinuousTrack()
     {
@@ -37,6 +37,10 @@ public class RulesTests
         var kept = New();
         kept.Update(new[] { B(100, 80) }); kept.Update(None); kept.Update(None);   // 2프레임 놓침 ≤ maxMissed
         Assert.Equal("in", Assert.Single(kept.Update(new[] { B(100, 120) })).Dir);
+
+        var beside = New();
+        beside.Update(new[] { B(450, 80) });
+        Assert.Empty(beside.Update(new[] { B(450, 120) }));                        // 선분(x 0~400) 끝 바깥
 
         var jump = New();
         jump.Update(new[] { B(100, 60) });
@@ -184,6 +188,7 @@ public class RulesTests
         var token = await api.LoginUserAsync(TestEnv.Email, TestEnv.Password);
         var forbidden = await Assert.ThrowsAsync<AuthExpiredException>(() => api.GetLotCamerasAsync(token, 201));
         Assert.Contains("(403)", forbidden.Message);
+        await Assert.ThrowsAnyAsync<Exception>(() => api.SaveRtspAsync("bogus-key", "rtsp://127.0.0.1/x", true, 30, false));   // 저장 실패를 성공으로 넘기지 않음
         var missing = await Assert.ThrowsAnyAsync<Exception>(() => api.GetLotCamerasAsync(token, 999));
         Assert.IsNotType<AuthExpiredException>(missing);
         Assert.Equal("주차장 카메라 불러오기 실패 (404): 주차장을 찾을 수 없습니다.", missing.Message);
@@ -212,6 +217,35 @@ public class RulesTests
         Assert.IsNotType<AuthExpiredException>(bad);
         Assert.Contains("일시 오류 502", bad.Message);
         await serve;
+    }
+
+    // 무인 업데이트: 받기가 실패해도(체크섬 불일치) 다음 점검에서 다시 받는다.
+    [Fact]
+    public async Task UpdateChecker_SilentCheck_RetriesAfterFailedDownload()
+    {
+        int port = DeviceJobsTests.FreePort(), downloads = 0;
+        using var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{port}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (http.IsListening)
+            {
+                var ctx = await http.GetContextAsync();
+                var path = ctx.Request.Url!.AbsolutePath;
+                if (path.EndsWith("app-download")) downloads++;
+                ctx.Response.StatusCode = path.EndsWith("app-manifest") ? 404 : 200;   // 델타 없음 → 전체 받기
+                var b = Encoding.UTF8.GetBytes(path.EndsWith("app-version") ? $"{{\"version\":\"99.0.0\",\"size\":2,\"sha256\":\"{new string('0', 64)}\"}}" : "zz");
+                ctx.Response.OutputStream.Write(b, 0, b.Length);
+                ctx.Response.Close();
+            }
+        });
+        for (int i = 1; i <= 2; i++)
+        {
+            var ex = await Assert.ThrowsAnyAsync<Exception>(() => UpdateChecker.CheckSilentAsync($"http://127.0.0.1:{port}", null, UpdateChecker.Relaunch.Gui));
+            Assert.Contains("체크섬 불일치", ex.Message);
+            Assert.Equal(i, downloads);
+        }
     }
 
     // 출차 = 연속 스냅샷 사이 점유 감소 합 / 창 안 시간. 스냅샷 2개 전엔 null, 창 밖은 버림, 디스크에 유지.

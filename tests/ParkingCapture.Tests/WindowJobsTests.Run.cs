@@ -34,7 +34,7 @@ public sealed partial class WindowJobsTests
     {
         var video = Path.Combine(TempDir(), "cam.avi");
         int port = DeviceJobsTests.FreePort();
-        var ftpCam = new CameraConfig { CameraId = 1003, Name = "cam1003", ApiKey = "cam-1003-key", OperateHere = true, FtpEnabled = true, FtpPassword = "ftp-1003-pw" };
+        var ftpCam = new CameraConfig { CameraId = 1003, Name = "cam1003", ApiKey = "cam-1003-key", OperateHere = true, FtpEnabled = true, FtpPassword = "ftp-1003-pw", FtpHomeDir = TempDir() };   // 홈 폴더 지정: 업로드가 감시 폴더로
         var before = DeviceJobsTests.Await(() => Api.GetLatestFrameAsync(ftpCam.ApiKey));
         Sync(() => Api.SaveCaptureSettingsAsync("cam-1001-key", video, true, 2, false));   // 루프는 서버의 카메라 주소를 쓴다
         try

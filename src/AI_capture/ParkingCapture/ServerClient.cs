@@ -338,6 +338,7 @@ public class ServerClient
         });
         req.Content = new StringContent(body, Encoding.UTF8, "application/json");
         using var resp = await _http.SendAsync(req);
+        if (!resp.IsSuccessStatusCode) { var b = await resp.Content.ReadAsStringAsync(); throw new Exception(HttpErr(resp, "RTSP 설정 저장", b)); }
     }
 
     public async Task SaveCaptureSettingsAsync(string apiKey, string url, bool enabled, int interval, bool color)
