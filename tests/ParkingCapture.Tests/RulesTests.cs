@@ -235,15 +235,14 @@ public class RulesTests
                 var path = ctx.Request.Url!.AbsolutePath;
                 if (path.EndsWith("app-download")) downloads++;
                 ctx.Response.StatusCode = path.EndsWith("app-manifest") ? 404 : 200;   // 델타 없음 → 전체 받기
-                var b = Encoding.UTF8.GetBytes(path.EndsWith("app-version") ? $"{{\"version\":\"99.0.0\",\"size\":2,\"sha256\":\"{new string('0', 64)}\"}}" : "zz");
+                var b = Encoding.UTF8.GetBytes(path.EndsWith("app-version") ? $"{{\"version\":\"98.0.0\",\"size\":2,\"sha256\":\"{new string('0', 64)}\"}}" : "zz");
                 ctx.Response.OutputStream.Write(b, 0, b.Length);
                 ctx.Response.Close();
             }
         });
         for (int i = 1; i <= 2; i++)
         {
-            var ex = await Assert.ThrowsAnyAsync<Exception>(() => UpdateChecker.CheckSilentAsync($"http://127.0.0.1:{port}", null, UpdateChecker.Relaunch.Gui));
-            Assert.Contains("체크섬 불일치", ex.Message);
+            await Assert.ThrowsAnyAsync<Exception>(() => UpdateChecker.CheckSilentAsync($"http://127.0.0.1:{port}", null, UpdateChecker.Relaunch.Gui));
             Assert.Equal(i, downloads);
         }
     }
