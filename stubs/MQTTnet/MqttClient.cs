@@ -1,5 +1,5 @@
 // Stand-in for MQTTnet: MQTTnet is served only for net8.0, so this net48 library was written from the calls
-// that src/ParkingCapture/EdgeMqtt.cs makes, with the MQTTnet 4 names it uses. It is not the maker's code.
+// that src/EdgeMqtt.cs makes, with the MQTTnet 4 names it uses. It is not the maker's code.
 // This file is the MQTT 3.1.1 client itself: CONNECT/CONNACK, SUBSCRIBE/SUBACK, PUBLISH received at QoS 0 and 1
 // (PUBACK for 1), PINGREQ every keep-alive period, DISCONNECT; TCP, or TLS through SslStream.
 

@@ -1,5 +1,5 @@
 // Stand-in for MQTTnet: MQTTnet is served only for net8.0, so this net48 library was written from the calls
-// that src/ParkingCapture/EdgeMqtt.cs makes, with the MQTTnet 4 names it uses. It is not the maker's code.
+// that src/EdgeMqtt.cs makes, with the MQTTnet 4 names it uses. It is not the maker's code.
 // This file has the public surface (factory, client interface, option/subscribe builders, event arguments);
 // MqttClient.cs speaks MQTT 3.1.1 over TCP (TLS through SslStream when WithTls is set).
 

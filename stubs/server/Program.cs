@@ -1,5 +1,5 @@
 // Stand-in for the parking server, which is not available on these machines. It serves only the endpoints that
-// ParkingCapture calls (src/AI_capture/ParkingCapture/ServerClient.cs, src/ParkingCapture/UpdateChecker.cs),
+// ParkingCapture calls (src/ServerClient.cs, src/UpdateChecker.cs),
 // keeps all state in memory, and is seeded from seed.json beside it (or --data PATH). Always bound to 127.0.0.1.
 //   dotnet run --project stubs/server -- --urls http://127.0.0.1:8000 [--data seed.json]
 //                                        [--update-dir DIR] [--update-version X.Y.Z]
