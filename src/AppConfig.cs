@@ -10,12 +10,12 @@ namespace ParkingCapture;
 
 public class AppConfig
 {
-    // ===== UI 추출(AHEAD): 로컬 공장값 = 설치기 주입값, 재배포로만 갱신 (웹 원격값 아님) =====
+    // ===== 로컬 공장값 = 설치기 주입값, 재배포로만 갱신 (웹 원격값 아님) =====
     public string ServerBaseUrl { get; set; } = "https://parking.example";
     public int FtpPort { get; set; } = 2121;
     // ==============================================================
 
-    // ===== UI 추출(AHEAD): 로컬 구독자 값 =====
+    // ===== 로컬 구독자 값 =====
     public bool AutoLogin { get; set; }
     public string UserEmail { get; set; } = "";
     public string UserToken { get; set; } = "";
@@ -50,7 +50,7 @@ public class CameraConfig
     public string FtpHomeDir { get; set; } = "";   // FTP 홈 폴더(비우면 ConfigStore.Dir/ftp/FtpUser)
     [System.Text.Json.Serialization.JsonIgnore]
     public string FtpUser => CameraId <= 0 ? "" : CameraId.ToString();
-    // ===== UI 추출(AHEAD): 카메라 서버설정 ======================================
+    // ===== 카메라 서버설정 ======================================
     [System.Text.Json.Serialization.JsonIgnore]
     public int? LastFrameMinutes { get; set; }
 

@@ -25,7 +25,7 @@ public class ServerClient
     }
 
     // ---- 사용자 로그인 ----
-    // 6b-D: OAuth2 (grant_type 없이 username/password)로 JWT 를 받는다.
+    // OAuth2 (grant_type 없이 username/password)로 JWT 를 받는다.
     public async Task<string> LoginUserAsync(string email, string password)
     {
         // OAuth2PasswordRequestForm은 x-www-form-urlencoded 로 username/password 를 받는다.
@@ -70,7 +70,7 @@ public class ServerClient
         catch { return false; }
     }
 
-    // 6c: 로그인한 사용자의 EMQX 자격증명 + 차단기 토픽을 받아온다.
+    // 로그인한 사용자의 EMQX 자격증명 + 차단기 토픽을 받아온다.
     // GET /api/user/mqtt-credentials (X-API-Key 로 인증)
     public async Task<MqttCredsDto> GetMqttCredentialsAsync(string apiKey)
     {
@@ -447,7 +447,7 @@ public class ServerClient
         }
     }
 
-    // 5.5: 번호판 관측 전송 (주차면·신뢰도·번호판 사진 포함 가능).
+    // 번호판 관측 전송 (주차면·신뢰도·번호판 사진 포함 가능).
     public async Task PostPlateSightingAsync(string apiKey, string plate, long? parkingSpaceId, double conf,
                                              DateTime seenAtUtc, byte[]? crop)
     {
