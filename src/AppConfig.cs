@@ -309,16 +309,16 @@ public static class PhotoStore
     public static string Dir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "ParkingCapture", "gatephotos");
     public static bool ValidWhich(string which) => which is "entry" or "exit";
-    static string Path2(long sessionId, string which) => Path.Combine(Dir, $"{sessionId}_{which}.jpg");
+    static string PhotoPath(long sessionId, string which) => Path.Combine(Dir, $"{sessionId}_{which}.jpg");
     public static void Save(long sessionId, string which, byte[] jpeg)
     {
         if (!ValidWhich(which)) return;
-        try { Directory.CreateDirectory(Dir); File.WriteAllBytes(Path2(sessionId, which), jpeg); } catch { }
+        try { Directory.CreateDirectory(Dir); File.WriteAllBytes(PhotoPath(sessionId, which), jpeg); } catch { }
     }
     public static byte[]? Get(long sessionId, string which)
     {
         if (!ValidWhich(which)) return null;
-        try { var p = Path2(sessionId, which); return File.Exists(p) ? File.ReadAllBytes(p) : null; } catch { return null; }
+        try { var p = PhotoPath(sessionId, which); return File.Exists(p) ? File.ReadAllBytes(p) : null; } catch { return null; }
     }
     public static void Cleanup(int days = 30)
     {

@@ -783,9 +783,9 @@ public sealed class CaptureScheduler
         while (!token.IsCancellationRequested)
         {
             // 다중 PC: 담당이 아니면 감시하지 않음 — 다른 PC가 처리
-            bool guiBusyG = !_isGui && GuiCaptureFlag.IsActive();
+            bool guiBusy = !_isGui && GuiCaptureFlag.IsActive();
             bool leaseOk = true; string holder = null;
-            if (cam.CameraId > 0 && !string.IsNullOrEmpty(cam.ApiKey) && !_deviceStop && cam.IngestEnabled && !guiBusyG)
+            if (cam.CameraId > 0 && !string.IsNullOrEmpty(cam.ApiKey) && !_deviceStop && cam.IngestEnabled && !guiBusy)
             {
                 try
                 {
@@ -794,11 +794,11 @@ public sealed class CaptureScheduler
                 }
                 catch { leaseOk = true; }
             }
-            if (_deviceStop || (cam.CameraId > 0 && !cam.IngestEnabled) || guiBusyG || !leaseOk)
+            if (_deviceStop || (cam.CameraId > 0 && !cam.IngestEnabled) || guiBusy || !leaseOk)
             {
-                if (guiBusyG) _log.Invoke($"[{cam.Name}] 창에서 직접 촬영 중 — 잠시 대기");
+                if (guiBusy) _log.Invoke($"[{cam.Name}] 창에서 직접 촬영 중 — 잠시 대기");
                 else if (!leaseOk) _log.Invoke($"[{cam.Name}] 다른 PC({holder})가 담당 중 — 이 PC 대기");
-                int sleep = guiBusyG ? 5 : (!leaseOk ? 15 : Math.Max(30, _pollSeconds));
+                int sleep = guiBusy ? 5 : (!leaseOk ? 15 : Math.Max(30, _pollSeconds));
                 try { await Task.Delay(TimeSpan.FromSeconds(sleep), token); }
                 catch (TaskCanceledException) { break; }
                 continue;
@@ -840,22 +840,22 @@ public sealed class CaptureScheduler
                     // 트랙별 OCR 투표(추적 중 지속 수행 — 통과 순간 1회가 아님)
                     foreach (var (trackId, box) in tracker.Matched)
                     {
-                        var (plate, _, conff) = lpr.RecognizeBoxConf(frame, RectPoints(box));
-                        if (!string.IsNullOrEmpty(plate)) { voter.Add(trackId, plate, conff); hbReads++; hbPlates.Add(plate); }
+                        var (plate, _, plateConf) = lpr.RecognizeBoxConf(frame, RectPoints(box));
+                        if (!string.IsNullOrEmpty(plate)) { voter.Add(trackId, plate, plateConf); hbReads++; hbPlates.Add(plate); }
                     }
                     foreach (int dropped in tracker.Dropped) voter.Drop(dropped);
 
                     foreach (var cr in crossings)
                     {
                         string dir = role == "entry" ? "in" : role == "exit" ? "out" : cr.Dir;
-                        var (plate, planConf, ok, cnt) = voter.Vote(cr.TrackId); voter.Drop(cr.TrackId);
+                        var (plate, plateConf, votes, samples) = voter.Vote(cr.TrackId); voter.Drop(cr.TrackId);
                         if (string.IsNullOrEmpty(plate))
                         {
-                            _log.Invoke($"[{cam.Name}] {(dir == "in" ? "입차" : "출차")} 통과 감지 — 번호 미인식(스킵, 관측 {cnt}장)");
+                            _log.Invoke($"[{cam.Name}] {(dir == "in" ? "입차" : "출차")} 통과 감지 — 번호 미인식(스킵, 관측 {samples}장)");
                         }
                         else
                         {
-                            _log.Invoke($"[{cam.Name}] 번호 확정 {plate} (동의 {ok}/{cnt}장, conf {planConf:F2})");
+                            _log.Invoke($"[{cam.Name}] 번호 확정 {plate} (동의 {votes}/{samples}장, conf {plateConf:F2})");
                             var carJpeg = CropJpeg(frame, cr.Box);
                             var capturedUtc = DateTime.UtcNow;
                             try

@@ -295,11 +295,11 @@ public sealed class EdgeLpr : IDisposable
             float cx = arr[o] * 320, cy = arr[o + 1] * 320, w = arr[o + 2] * 320, h = arr[o + 3] * 320;
             int x0 = (int)Math.Round((cx - w / 2 - pw) / scale);
             int y0 = (int)Math.Round((cy - h / 2 - ph) / scale);
-            int x1 = (int)Math.Round(w / scale), y1 = (int)Math.Round(h / scale);
+            int bw = (int)Math.Round(w / scale), bh = (int)Math.Round(h / scale);
             x0 = Math.Clamp(x0, 0, carCrop.Width - 1); y0 = Math.Clamp(y0, 0, carCrop.Height - 1);
-            x1 = Math.Clamp(x1, 1, carCrop.Width - x0); y1 = Math.Clamp(y1, 1, carCrop.Height - y0);
-            if (x1 < 8 || y1 < 4) continue;
-            res.Add((x0, y0, x1, y1, conf));
+            bw = Math.Clamp(bw, 1, carCrop.Width - x0); bh = Math.Clamp(bh, 1, carCrop.Height - y0);
+            if (bw < 8 || bh < 4) continue;
+            res.Add((x0, y0, bw, bh, conf));
         }
         return res;
     }

@@ -69,12 +69,12 @@ public class EditorForm : KryptonForm
     private System.Windows.Forms.ToolStripButton _btnGrpMode = null!;
     private System.Windows.Forms.ToolStripSeparator _sep3 = null!;
     private System.Windows.Forms.ToolStripLabel _lblGrp = null!;
-    private System.Windows.Forms.ToolStripButton _btnGup = null!;
-    private System.Windows.Forms.ToolStripButton _btnGdn = null!;
-    private System.Windows.Forms.ToolStripButton _btnGl = null!;
-    private System.Windows.Forms.ToolStripButton _btnGr = null!;
-    private System.Windows.Forms.ToolStripButton _btnGu = null!;
-    private System.Windows.Forms.ToolStripButton _btnGd = null!;
+    private System.Windows.Forms.ToolStripButton _btnGrpScaleUp = null!;
+    private System.Windows.Forms.ToolStripButton _btnGrpScaleDown = null!;
+    private System.Windows.Forms.ToolStripButton _btnGrpLeft = null!;
+    private System.Windows.Forms.ToolStripButton _btnGrpRight = null!;
+    private System.Windows.Forms.ToolStripButton _btnGrpUp = null!;
+    private System.Windows.Forms.ToolStripButton _btnGrpDown = null!;
     private KryptonPanel _panel = null!;
     private KryptonLabel _lblSel = null!;
     private KryptonLabel _lblLabelCap = null!;
@@ -273,16 +273,16 @@ public class EditorForm : KryptonForm
                 target = masked;
             }
             List<DetectResult> results;
-            int added2 = 0, added3 = 0;
+            int rtdetrFilled = 0, plateFilled = 0;
             try
             {
                 results = det.Detect(target, spaces, _defThr, _defConf, _boxes);
                 // EP-S와 동일하게 엣지(RT-DETR→LPR) 보완까지 적용 — 자주 틀리는 면은 오인식이 아니라 '놓침'
-                var rtd0 = EdRtdetr();
-                if (rtd0 != null)
+                var rtdetr = EdRtdetr();
+                if (rtdetr != null)
                 {
-                    try { added2 = RtdetrDetector.FillMisses(results, spaces,
-                        rtd0.DetectVehicles(target, _defConf), _defThr, _defConf); }
+                    try { rtdetrFilled = RtdetrDetector.FillMisses(results, spaces,
+                        rtdetr.DetectVehicles(target, _defConf), _defThr, _defConf); }
                     catch { /* 비전 실패해도 EdgeDetector 결과는 유지 */ }
                 }
                 if (_plateFill)
@@ -304,7 +304,7 @@ public class EditorForm : KryptonForm
                                 {
                                     r.Occupied = true;
                                     if (r.OccupiedCount < 1) r.OccupiedCount = 1;
-                                    added3++;
+                                    plateFilled++;
                                 }
                             }
                         }
@@ -314,7 +314,7 @@ public class EditorForm : KryptonForm
             finally { masked?.Dispose(); }
             foreach (var r in results) _polys[(int)r.SpaceId].Occ = r.OccupiedCount;
             int occ = _polys.Sum(p => Math.Max(0, p.Occ)), cap = _polys.Sum(p => p.Capacity);
-            var extra = (added2 > 0 || added3 > 0) ? $" · 보완 2차 {added2}·3차 {added3}면" : "";
+            var extra = (rtdetrFilled > 0 || plateFilled > 0) ? $" · 보완 2차 {rtdetrFilled}·3차 {plateFilled}면" : "";
             SetStatus($"검출 완료 — 차량 {_boxes.Count}대 · 점유 {occ}/{cap}면 (가용 {Math.Max(0, cap - occ)}){extra}");
             _canvas.Invalidate();
         }
@@ -991,12 +991,12 @@ public class EditorForm : KryptonForm
 
     // ▣ 전체 바운딩박스 핸들 이동/가로·세로 조정(상단 ▣ 전체조정 버튼으로 켜고 끈다)
     private void btnGrpMode_CheckedChanged(object? s, EventArgs e) => ToggleGroupMode(_btnGrpMode.Checked);
-    private void btnGup_Click(object? s, EventArgs e) => TransformAll(1.05, 0, 0);
-    private void btnGdn_Click(object? s, EventArgs e) => TransformAll(1 / 1.05, 0, 0);
-    private void btnGl_Click(object? s, EventArgs e) => TransformAll(1, -10, 0);
-    private void btnGr_Click(object? s, EventArgs e) => TransformAll(1, +10, 0);
-    private void btnGu_Click(object? s, EventArgs e) => TransformAll(1, 0, -10);
-    private void btnGd_Click(object? s, EventArgs e) => TransformAll(1, 0, +10);
+    private void btnGrpScaleUp_Click(object? s, EventArgs e) => TransformAll(1.05, 0, 0);
+    private void btnGrpScaleDown_Click(object? s, EventArgs e) => TransformAll(1 / 1.05, 0, 0);
+    private void btnGrpLeft_Click(object? s, EventArgs e) => TransformAll(1, -10, 0);
+    private void btnGrpRight_Click(object? s, EventArgs e) => TransformAll(1, +10, 0);
+    private void btnGrpUp_Click(object? s, EventArgs e) => TransformAll(1, 0, -10);
+    private void btnGrpDown_Click(object? s, EventArgs e) => TransformAll(1, 0, +10);
 
     /// <summary>모든 폴리곤을 전체 바운딩박스 중심 기준 scale+deltaX/Y로 일괄 이동/확대(즉시 반영, undo 없음).</summary>
     private void TransformAll(double scale, int dx, int dy)
@@ -1134,12 +1134,12 @@ public class EditorForm : KryptonForm
         _btnGrpMode = new System.Windows.Forms.ToolStripButton();
         _sep3 = new System.Windows.Forms.ToolStripSeparator();
         _lblGrp = new System.Windows.Forms.ToolStripLabel();
-        _btnGup = new System.Windows.Forms.ToolStripButton();
-        _btnGdn = new System.Windows.Forms.ToolStripButton();
-        _btnGl = new System.Windows.Forms.ToolStripButton();
-        _btnGr = new System.Windows.Forms.ToolStripButton();
-        _btnGu = new System.Windows.Forms.ToolStripButton();
-        _btnGd = new System.Windows.Forms.ToolStripButton();
+        _btnGrpScaleUp = new System.Windows.Forms.ToolStripButton();
+        _btnGrpScaleDown = new System.Windows.Forms.ToolStripButton();
+        _btnGrpLeft = new System.Windows.Forms.ToolStripButton();
+        _btnGrpRight = new System.Windows.Forms.ToolStripButton();
+        _btnGrpUp = new System.Windows.Forms.ToolStripButton();
+        _btnGrpDown = new System.Windows.Forms.ToolStripButton();
         _panel = new KryptonPanel();
         _lblSel = new KryptonLabel();
         _lblLabelCap = new KryptonLabel();
@@ -1161,7 +1161,7 @@ public class EditorForm : KryptonForm
         _tools.Font = new Font("Segoe UI", 9f);
         _tools.GripStyle = ToolStripGripStyle.Hidden;
         _tools.ImageScalingSize = new System.Drawing.Size(24, 24);
-        _tools.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { _btnOpen, _btnLoad, _btnDetect, _sep1, _btnDraw, _btnMask, _btnDel, _sep2, _btnSave, _btnGrpMode, _sep3, _lblGrp, _btnGup, _btnGdn, _btnGl, _btnGr, _btnGu, _btnGd });
+        _tools.Items.AddRange(new System.Windows.Forms.ToolStripItem[] { _btnOpen, _btnLoad, _btnDetect, _sep1, _btnDraw, _btnMask, _btnDel, _sep2, _btnSave, _btnGrpMode, _sep3, _lblGrp, _btnGrpScaleUp, _btnGrpScaleDown, _btnGrpLeft, _btnGrpRight, _btnGrpUp, _btnGrpDown });
         _tools.Location = new Point(0, 0);
         _tools.Name = "_tools";
         _tools.Padding = new Padding(0, 0, 3, 0);
@@ -1253,49 +1253,49 @@ public class EditorForm : KryptonForm
         _lblGrp.Size = new System.Drawing.Size(52, 29);
         _lblGrp.Text = "전체:";
         //
-        // _btnGup
+        // _btnGrpScaleUp
         //
-        _btnGup.Name = "_btnGup";
-        _btnGup.Size = new System.Drawing.Size(34, 29);
-        _btnGup.Text = "＋";
-        _btnGup.ToolTipText = "전체 확대";
-        _btnGup.Click += btnGup_Click;
+        _btnGrpScaleUp.Name = "_btnGrpScaleUp";
+        _btnGrpScaleUp.Size = new System.Drawing.Size(34, 29);
+        _btnGrpScaleUp.Text = "＋";
+        _btnGrpScaleUp.ToolTipText = "전체 확대";
+        _btnGrpScaleUp.Click += btnGrpScaleUp_Click;
         //
-        // _btnGdn
+        // _btnGrpScaleDown
         //
-        _btnGdn.Name = "_btnGdn";
-        _btnGdn.Size = new System.Drawing.Size(34, 29);
-        _btnGdn.Text = "－";
-        _btnGdn.ToolTipText = "전체 축소";
-        _btnGdn.Click += btnGdn_Click;
+        _btnGrpScaleDown.Name = "_btnGrpScaleDown";
+        _btnGrpScaleDown.Size = new System.Drawing.Size(34, 29);
+        _btnGrpScaleDown.Text = "－";
+        _btnGrpScaleDown.ToolTipText = "전체 축소";
+        _btnGrpScaleDown.Click += btnGrpScaleDown_Click;
         //
-        // _btnGl
+        // _btnGrpLeft
         //
-        _btnGl.Name = "_btnGl";
-        _btnGl.Size = new System.Drawing.Size(34, 29);
-        _btnGl.Text = "◀";
-        _btnGl.Click += btnGl_Click;
+        _btnGrpLeft.Name = "_btnGrpLeft";
+        _btnGrpLeft.Size = new System.Drawing.Size(34, 29);
+        _btnGrpLeft.Text = "◀";
+        _btnGrpLeft.Click += btnGrpLeft_Click;
         //
-        // _btnGr
+        // _btnGrpRight
         //
-        _btnGr.Name = "_btnGr";
-        _btnGr.Size = new System.Drawing.Size(34, 29);
-        _btnGr.Text = "▶";
-        _btnGr.Click += btnGr_Click;
+        _btnGrpRight.Name = "_btnGrpRight";
+        _btnGrpRight.Size = new System.Drawing.Size(34, 29);
+        _btnGrpRight.Text = "▶";
+        _btnGrpRight.Click += btnGrpRight_Click;
         //
-        // _btnGu
+        // _btnGrpUp
         //
-        _btnGu.Name = "_btnGu";
-        _btnGu.Size = new System.Drawing.Size(34, 29);
-        _btnGu.Text = "▲";
-        _btnGu.Click += btnGu_Click;
+        _btnGrpUp.Name = "_btnGrpUp";
+        _btnGrpUp.Size = new System.Drawing.Size(34, 29);
+        _btnGrpUp.Text = "▲";
+        _btnGrpUp.Click += btnGrpUp_Click;
         //
-        // _btnGd
+        // _btnGrpDown
         //
-        _btnGd.Name = "_btnGd";
-        _btnGd.Size = new System.Drawing.Size(34, 29);
-        _btnGd.Text = "▼";
-        _btnGd.Click += btnGd_Click;
+        _btnGrpDown.Name = "_btnGrpDown";
+        _btnGrpDown.Size = new System.Drawing.Size(34, 29);
+        _btnGrpDown.Text = "▼";
+        _btnGrpDown.Click += btnGrpDown_Click;
         //
         // _panel
         //

@@ -8,7 +8,7 @@ namespace ParkingCapture
         private KryptonPanel panelTop;
         private KryptonLabel lblServer;
         private KryptonTextBox txtServer;
-        private KryptonButton btnSaveUrl;
+        private KryptonButton btnOpenWeb;
         private KryptonButton btnKiosk;
         private KryptonButton btnPolygon;
         private KryptonButton btnFtp;
@@ -53,7 +53,7 @@ namespace ParkingCapture
             this.panelTop = new Krypton.Toolkit.KryptonPanel();
             this.lblServer = new Krypton.Toolkit.KryptonLabel();
             this.txtServer = new Krypton.Toolkit.KryptonTextBox();
-            this.btnSaveUrl = new Krypton.Toolkit.KryptonButton();
+            this.btnOpenWeb = new Krypton.Toolkit.KryptonButton();
             this.btnKiosk = new Krypton.Toolkit.KryptonButton();
             this.btnPolygon = new Krypton.Toolkit.KryptonButton();
             this.btnFtp = new Krypton.Toolkit.KryptonButton();
@@ -105,7 +105,7 @@ namespace ParkingCapture
             // 
             this.panelTop.Controls.Add(this.lblServer);
             this.panelTop.Controls.Add(this.txtServer);
-            this.panelTop.Controls.Add(this.btnSaveUrl);
+            this.panelTop.Controls.Add(this.btnOpenWeb);
             this.panelTop.Controls.Add(this.btnKiosk);
             this.panelTop.Controls.Add(this.btnPolygon);
             this.panelTop.Controls.Add(this.btnFtp);
@@ -140,16 +140,16 @@ namespace ParkingCapture
             this.txtServer.TabIndex = 1;
             this.txtServer.Visible = false;
             // 
-            // btnSaveUrl
+            // btnOpenWeb
             // 
-            this.btnSaveUrl.Location = new System.Drawing.Point(14, 13);
-            this.btnSaveUrl.Margin = new System.Windows.Forms.Padding(4, 5, 4, 5);
-            this.btnSaveUrl.Name = "btnSaveUrl";
-            this.btnSaveUrl.Size = new System.Drawing.Size(190, 41);
-            this.btnSaveUrl.TabIndex = 2;
-            this.btnSaveUrl.Values.DropDownArrowColor = System.Drawing.Color.Empty;
-            this.btnSaveUrl.Values.Text = "🌐 웹페이지 열기";
-            this.btnSaveUrl.Click += new System.EventHandler(this.btnSaveUrl_Click);
+            this.btnOpenWeb.Location = new System.Drawing.Point(14, 13);
+            this.btnOpenWeb.Margin = new System.Windows.Forms.Padding(4, 5, 4, 5);
+            this.btnOpenWeb.Name = "btnOpenWeb";
+            this.btnOpenWeb.Size = new System.Drawing.Size(190, 41);
+            this.btnOpenWeb.TabIndex = 2;
+            this.btnOpenWeb.Values.DropDownArrowColor = System.Drawing.Color.Empty;
+            this.btnOpenWeb.Values.Text = "🌐 웹페이지 열기";
+            this.btnOpenWeb.Click += new System.EventHandler(this.btnOpenWeb_Click);
             // 
             // btnKiosk
             // 

@@ -353,7 +353,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
 
     private void lvCameras_DoubleClick(object? sender, EventArgs e) => btnEdit_Click(sender, e);
 
-    private void btnSaveUrl_Click(object? sender, EventArgs e)
+    private void btnOpenWeb_Click(object? sender, EventArgs e)
     {
         try { MonoShell.Open(WebUrl); }
         catch (Exception ex) { Log($"웹페이지 열기 실패: {ex.Message}"); }

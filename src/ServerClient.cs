@@ -526,19 +526,19 @@ public class ServerClient
                                        double? gpuPct = null, double? gpuMem = null, double? gpuTemp = null,
                                        bool? captured = null)
     {
-        var shape = System.Globalization.CultureInfo.InvariantCulture;
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
         using var content = new MultipartFormDataContent
         {
-            { new StringContent(cpuPct.ToString("0.#", shape)), "cpu_pct" },
-            { new StringContent(memPct.ToString("0.#", shape)), "mem_pct" },
+            { new StringContent(cpuPct.ToString("0.#", inv)), "cpu_pct" },
+            { new StringContent(memPct.ToString("0.#", inv)), "mem_pct" },
             { new StringContent(hostIp ?? ""), "host_ip" },
             { new StringContent(appVersion ?? ""), "app_version" },
         };
         if (inferMs.HasValue) content.Add(new StringContent(inferMs.Value.ToString()), "infer_ms");
         if (captured.HasValue) content.Add(new StringContent(captured.Value ? "1" : "0"), "captured");
-        if (gpuPct.HasValue) content.Add(new StringContent(gpuPct.Value.ToString("0.#", shape)), "gpu_pct");
-        if (gpuMem.HasValue) content.Add(new StringContent(gpuMem.Value.ToString("0.#", shape)), "gpu_mem");
-        if (gpuTemp.HasValue) content.Add(new StringContent(gpuTemp.Value.ToString("0.#", shape)), "gpu_temp");
+        if (gpuPct.HasValue) content.Add(new StringContent(gpuPct.Value.ToString("0.#", inv)), "gpu_pct");
+        if (gpuMem.HasValue) content.Add(new StringContent(gpuMem.Value.ToString("0.#", inv)), "gpu_mem");
+        if (gpuTemp.HasValue) content.Add(new StringContent(gpuTemp.Value.ToString("0.#", inv)), "gpu_temp");
 
         using var req = Req(HttpMethod.Post, "/api/ingest/metrics", apiKey);
         req.Content = content;

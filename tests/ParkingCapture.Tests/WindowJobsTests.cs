@@ -205,7 +205,7 @@ public sealed partial class WindowJobsTests : IDisposable
         Ui(async () =>
         {
             using var f = await OpenMain();
-            Click(f, "btnSaveUrl_Click");
+            Click(f, "btnOpenWeb_Click");
             Assert.DoesNotContain("웹페이지 열기 실패", Text(f, "txtLog"));
             await Until(() => StubLogSince(mark).Contains("xdg-open " + MainForm.WebUrl), "브라우저 열기", 10);
         });
