@@ -272,7 +272,7 @@ public sealed class EdgeLpr : IDisposable
     private List<(int x, int y, int w, int h, float conf)> DetectPlateCandidates(Mat carCrop, int topK)
     {
         var res = new List<(int, int, int, int, float)>();
-        double scale = Math.Min(320.0 / carCrop.Width, 320.0 / carCrop.Height);
+        double scale = Math.Min((double)DetSize / carCrop.Width, (double)DetSize / carCrop.Height);
         int nw = Math.Max(1, (int)Math.Round(carCrop.Width * scale));
         int nh = Math.Max(1, (int)Math.Round(carCrop.Height * scale));
         int pw = (DetSize - nw) / 2;
@@ -292,7 +292,7 @@ public sealed class EdgeLpr : IDisposable
             int o = i * cols;
             float conf = arr[o + 4];
             if (conf < DetConf) break; // conf 내림차순 — 이하는 쓸모없음
-            float cx = arr[o] * 320, cy = arr[o + 1] * 320, w = arr[o + 2] * 320, h = arr[o + 3] * 320;
+            float cx = arr[o] * DetSize, cy = arr[o + 1] * DetSize, w = arr[o + 2] * DetSize, h = arr[o + 3] * DetSize;
             int x0 = (int)Math.Round((cx - w / 2 - pw) / scale);
             int y0 = (int)Math.Round((cy - h / 2 - ph) / scale);
             int bw = (int)Math.Round(w / scale), bh = (int)Math.Round(h / scale);
