@@ -1014,8 +1014,8 @@ public sealed class CaptureScheduler
             var client = new ServerClient(_cfg.ServerBaseUrl);
             foreach (var cam in cams)
             {
-                int? ms = _inferMs.TryGetValue(cam.CameraId, out var v) ? v : (int?)null;
-                bool? ok = _captureOk.TryGetValue(cam.CameraId, out var o) ? o : (bool?)null;
+                int? ms = _inferMs.TryGetValue(cam.CameraId, out var v) ? v : null;
+                bool? ok = _captureOk.TryGetValue(cam.CameraId, out var o) ? o : null;
                 try
                 {
                     await client.PostMetricsAsync(cam.ApiKey, cpu, mem, _localIp, ms, ver, gpu?.Util, gpu?.MemPct, gpu?.TempC, ok);

@@ -332,12 +332,12 @@ public class EditorForm : KryptonForm
             var spaces = _polys.Where(p => p.Points.Count >= 3).Select(p => new SpaceDto
             {
                 Id = p.Id, Label = p.Label, Capacity = p.Capacity, SpaceType = p.SpaceType,
-                Points = p.Points.Select(pt => new List<double> { Math.Round((double)pt.X), Math.Round((double)pt.Y) }).ToList()
+                Points = p.Points.Select(pt => new List<double> { Math.Round(pt.X), Math.Round(pt.Y) }).ToList()
             }).ToList();
             var client = new ServerClient(_cfg.ServerBaseUrl);
             await client.SaveSpacesAsync(_cam.ApiKey, spaces);
             var maskOut = _masks.Where(m => m.Count >= 3)
-                .Select(m => m.Select(pt => new List<double> { Math.Round((double)pt.X), Math.Round((double)pt.Y) }).ToList()).ToList();
+                .Select(m => m.Select(pt => new List<double> { Math.Round(pt.X), Math.Round(pt.Y) }).ToList()).ToList();
             await client.SaveMasksAsync(_cam.ApiKey, maskOut);
             _maskDirty = false;
             SetStatus($"서버 저장 완료 (폴리곤 {spaces.Count} · 음영 {maskOut.Count}) · 다시 불러오는 중…");
@@ -735,8 +735,8 @@ public class EditorForm : KryptonForm
             {
                 Points = new List<PointF>
                 {
-                    new((float)bx.X, (float)bx.Y), new((float)(bx.X + bx.W), (float)bx.Y),
-                    new((float)(bx.X + bx.W), (float)(bx.Y + bx.H)), new((float)bx.X, (float)(bx.Y + bx.H))
+                    new(bx.X, bx.Y), new(bx.X + bx.W, bx.Y),
+                    new(bx.X + bx.W, bx.Y + bx.H), new(bx.X, bx.Y + bx.H)
                 },
                 Capacity = 1, Label = null
             });
@@ -842,8 +842,8 @@ public class EditorForm : KryptonForm
             for (int i = 0; i < _boxes.Count; i++)
             {
                 var b = _boxes[i];
-                var tl = ToScreen(new PointF((float)b.X, (float)b.Y));
-                var br = ToScreen(new PointF((float)(b.X + b.W), (float)(b.Y + b.H)));
+                var tl = ToScreen(new PointF(b.X, b.Y));
+                var br = ToScreen(new PointF(b.X + b.W, b.Y + b.H));
                 bool picked = _boxSelMode && _boxSel.Contains(i);
                 if (picked) using (var fill = new SolidBrush(Color.FromArgb(80, 16, 185, 129)))   // 박스선택 중 선택된 박스
                         g.FillRectangle(fill, tl.X, tl.Y, br.X - tl.X, br.Y - tl.Y);

@@ -671,8 +671,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
     // 창 닫힘: 캡처 중이면 중지하고 설정 저장
     private async void MainForm_FormClosing(object? sender, FormClosingEventArgs e)
     {
-        var sched = _scheduler;
-        if (sched is { Running: true }) await _scheduler!.StopAsync();
+        if (_scheduler is { Running: true }) await _scheduler.StopAsync();
         ConfigStore.Save(_cfg);
     }
 }
