@@ -399,7 +399,7 @@ public sealed class CaptureScheduler
             else if (guiBusy) _log.Invoke($"[{cam.Name}] 지금 창에서 직접 촬영 중 — 자동 촬영은 잠시 쉽니다");
             // 대기: 중지 중엔 상태 조회 주기 / 창 촬영 중은 5초 / 심야 정지는 5분 / 담당 아님은 최대 30초 /
             // 오류 중엔 단축 / 평소엔 설정 주기
-            int sleepSec = devicePause ? Math.Max(30, _pollSeconds) : guiBusy ? 5 : nightPause ? PlateForceRereadSeconds : !leaseOk ? Math.Min(Math.Max(2, interval), 30)
+            int sleepSec = devicePause ? Math.Max(30, _pollSeconds) : guiBusy ? 5 : nightPause ? 300 : !leaseOk ? Math.Min(Math.Max(2, interval), 30)
                          : (fails > 0 ? Math.Min(Math.Max(2, cam.IntervalSec), 20) : interval);
             try { await Task.Delay(TimeSpan.FromSeconds(sleepSec), token); }
             catch (TaskCanceledException) { break; }
