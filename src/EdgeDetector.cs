@@ -119,7 +119,7 @@ public sealed class EdgeDetector : IDisposable
         }
         var input = new DenseTensor<float>(data, new[] { 1, 3, lh, lw });
 
-        // OrtResult와 텐서 float[]를 안전하게 꺼내며, Run 스코프 끝에 dispose (lease 누수 방지)
+        // Run 결과(DisposableNamedOnnxValue)와 텐서 float[]를 안전하게 꺼내며, Run 스코프 끝에 dispose (lease 누수 방지)
         Tensor<float> out0, proto;
         float[] out0Copy;
         float[] protoCopy;

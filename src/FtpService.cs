@@ -41,7 +41,7 @@ public sealed class FtpService : IAccountDirectoryQuery
         var services = new ServiceCollection();
         services.AddFtpServer(b => b.UseDotNetFileSystem());
         services.AddSingleton<IMembershipProvider>(new ConfigMembership(_cfg));
-        services.AddSingleton<FubarDev.FtpServer.FileSystem.IAccountDirectoryQuery>(this);
+        services.AddSingleton<IAccountDirectoryQuery>(this);
         services.Configure<DotNetFileSystemOptions>(o => o.RootPath = _root);
         services.Configure<FtpServerOptions>(o => { o.ServerAddress = "0.0.0.0"; o.Port = _cfg.FtpPort; });
         _provider = services.BuildServiceProvider();

@@ -65,7 +65,7 @@ public sealed class HttpTransport : IGateTransport
 }
 
 /// <summary>
-/// 게이트 출력장치 퍼사드 — 입력(VehicleDetector/GateTracker)과 분리된 출력 전담모듈.
+/// 게이트 출력장치 퍼사드 — 입력(EdgeDetector/GateTracker)과 분리된 출력 전담모듈.
 /// 연결된 장치(차단기/경적/경광등)는 설정의 활성/명령/타이밍 값으로 제어합니다.
 /// 펄스(on → 대기 → off)는 Task.Run 발화 후 잊기 — 호출부를 블로킹하지 않습니다.
 /// </summary>
