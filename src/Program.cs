@@ -14,23 +14,23 @@ static class Program
         // -> UI를 열지 않고 즉시 종료.
         if (args.Length >= 2 && args[0] == "lpr-test")
         {
-            bool pause = !System.Linq.Enumerable.Contains(args, "nopause");
-            bool wantOcr = System.Linq.Enumerable.Contains(args, "ocr");
-            if (System.Linq.Enumerable.Contains(args, "vote")) { LprTest.RunVote(args[1], 20); return; }
+            bool pause = !args.Contains("nopause");
+            bool wantOcr = args.Contains("ocr");
+            if (args.Contains("vote")) { LprTest.RunVote(args[1], 20); return; }
             LprTest.Run(args[1], pause, wantOcr);
             return;
         }
         // 서비스 모드 — WinForms 안 띄움
-        if (System.Linq.Enumerable.Contains(args, "--service"))
+        if (args.Contains("--service"))
         {
-            ParkingCapture.ServiceHost.Run(args);
+            ServiceHost.Run(args);
             return;
         }
         // v0.9.31: 처리되지 않은 UI 스레드 예외로 앱이 종료되지 않도록 잡아서 기록.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
         Application.ThreadException += (_, e) => LogCrash("ui", e.Exception);
         AppDomain.CurrentDomain.UnhandledException += (_, e) => LogCrash("domain", e.ExceptionObject as Exception);
-        if (System.Linq.Enumerable.Contains(args, "--tray"))
+        if (args.Contains("--tray"))
         {
             if (!TrayApp.TryAcquireSingleInstance())
                 return;
