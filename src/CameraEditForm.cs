@@ -75,22 +75,22 @@ namespace ParkingCapture
             var lblHdr = new Krypton.Toolkit.KryptonLabel { Location = new System.Drawing.Point(10, 2), AutoSize = false, Size = new System.Drawing.Size(560, 24) };
             lblHdr.Values.Text = "검출 설정 (서버 저장 · 잘 모르면 '기본' 유지)";
 
-            var lblS = new Krypton.Toolkit.KryptonLabel { Location = new System.Drawing.Point(13, 34), AutoSize = false, Size = new System.Drawing.Size(140, 29) };
-            lblS.Values.Text = "감지 민감도";
+            var lblSens = new Krypton.Toolkit.KryptonLabel { Location = new System.Drawing.Point(13, 34), AutoSize = false, Size = new System.Drawing.Size(140, 29) };
+            lblSens.Values.Text = "감지 민감도";
             _cboSens = new KryptonComboBox { Location = new System.Drawing.Point(156, 30), Size = new System.Drawing.Size(410, 30), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
             foreach (var it in SensItems) _cboSens.Items.Add(it.Label);
             _cboSens.SelectedIndex = 0;
 
-            var lblO = new Krypton.Toolkit.KryptonLabel { Location = new System.Drawing.Point(13, 68), AutoSize = false, Size = new System.Drawing.Size(140, 29) };
-            lblO.Values.Text = "주차면 판정";
+            var lblOverlap = new Krypton.Toolkit.KryptonLabel { Location = new System.Drawing.Point(13, 68), AutoSize = false, Size = new System.Drawing.Size(140, 29) };
+            lblOverlap.Values.Text = "주차면 판정";
             _cboOverlap = new KryptonComboBox { Location = new System.Drawing.Point(156, 64), Size = new System.Drawing.Size(410, 30), DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
             foreach (var it in OverlapItems) _cboOverlap.Items.Add(it.Label);
             _cboOverlap.SelectedIndex = 0;
 
             detectPanel.Controls.Add(lblHdr);
-            detectPanel.Controls.Add(lblS);
+            detectPanel.Controls.Add(lblSens);
             detectPanel.Controls.Add(_cboSens);
-            detectPanel.Controls.Add(lblO);
+            detectPanel.Controls.Add(lblOverlap);
             detectPanel.Controls.Add(_cboOverlap);
 
             flowLayoutPanel1.Controls.Add(detectPanel);
