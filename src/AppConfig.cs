@@ -351,7 +351,7 @@ public static class OrtSession
     {
         try
         {
-            var opts = BaseOptions();
+            using var opts = BaseOptions();
             opts.AppendExecutionProvider_CUDA(0);
             var s = new Microsoft.ML.OnnxRuntime.InferenceSession(onnxPath, opts);
             UsingGpu = true;
@@ -363,7 +363,8 @@ public static class OrtSession
             UsingGpu = false;
             if (!_logged) { FileLog.Write("[ort] CUDA 사용 불가 → CPU 판독 폴백: " + ex.Message); _logged = true; }
         }
-        return new Microsoft.ML.OnnxRuntime.InferenceSession(onnxPath, BaseOptions());
+        using var cpuOpts = BaseOptions();
+        return new Microsoft.ML.OnnxRuntime.InferenceSession(onnxPath, cpuOpts);
     }
 }
 

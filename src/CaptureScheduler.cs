@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using OpenCvSharp;
 
@@ -113,6 +114,7 @@ public sealed class CaptureScheduler
         }
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]   // 여러 카메라 루프가 동시에 불러도 판독기는 하나만
     private EdgeDetector? TryEdge(ConfigDto? conf)
     {
         if (_edge != null) return _edge;
@@ -129,6 +131,7 @@ public sealed class CaptureScheduler
         return _edge;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private RtdetrDetector? TryRtdetr()
     {
         if (_rtdetr != null) return _rtdetr;
@@ -153,6 +156,7 @@ public sealed class CaptureScheduler
         return _gateOut;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     private EdgeLpr? TryLpr()
     {
         if (_lpr != null) return _lpr;
@@ -622,6 +626,7 @@ public sealed class CaptureScheduler
                 continue;
             }
             VideoCapture? cap = null;
+            Mat? lastGood = null;
             try
             {
                 MarkAttempt(cam);
@@ -661,7 +666,6 @@ public sealed class CaptureScheduler
                 }
 
                 var agg = new Dictionary<string, PlateAgg>();
-                Mat? lastGood = null;
                 int grabbed = 0, vehMax = 0;
                 using (var frame = new Mat())
                 {
@@ -757,7 +761,7 @@ public sealed class CaptureScheduler
                 if (cam.CameraId > 0) _captureOk[cam.CameraId] = false;
                 if (fails <= 3 || fails % 10 == 0) _log.Invoke($"[{cam.Name}] 번호판 감시 오류(재시도 {fails}): {ex.Message}");
             }
-            finally { cap?.Dispose(); }
+            finally { cap?.Dispose(); lastGood?.Dispose(); }
             int waitSec = fails > 0 ? Math.Min(intervalSec, 15 + fails * 10) : intervalSec;
             try { await Task.Delay(TimeSpan.FromSeconds(waitSec), token); }
             catch (TaskCanceledException) { break; }
@@ -915,7 +919,7 @@ public sealed class CaptureScheduler
                             }
                         }
                         catch { }
-                        if (_uninstalling || _restartTriggered) break; // 원격 비상신호 처리됨 — 즉시 종료
+                        if (_uninstalling || _restartTriggered) return; // 원격 비상신호 처리됨 — 즉시 종료
                         // 다중 PC: 담당이 넘어갔으면 감시 중단
                         try
                         {

@@ -62,7 +62,7 @@ public sealed class EdgeDetector : IDisposable
     }
 
     // ---------------- letterbox (ultralytics) + NCHW float ----------------
-    private (Mat padded, int padX, int padY) Letterbox(Mat im)
+    private (Mat padded, int padX, int padY, Size inner) Letterbox(Mat im)
     {
         int srcH = im.Height, srcW = im.Width;
         double r = Math.Min((double)_imgsz / srcH, (double)_imgsz / srcW);
@@ -75,7 +75,7 @@ public sealed class EdgeDetector : IDisposable
         Cv2.Resize(im, resized, new Size(nw, nh), 0, 0, InterpolationFlags.Linear);
         var padded = new Mat();
         Cv2.CopyMakeBorder(resized, padded, top, bottom, left, right, BorderTypes.Constant, Scalar.All(114));
-        return (padded, left, top);
+        return (padded, left, top, new Size(nw, nh));
     }
 
     private static void SigmoidInPlace(Mat m)
@@ -99,7 +99,7 @@ public sealed class EdgeDetector : IDisposable
     {
         int origW = colorFrame.Width, origH = colorFrame.Height;
         using var prep = Preprocess(colorFrame);             // BGR 전처리
-        var (lb, padX, padY) = Letterbox(prep);              // letterbox 1600
+        var (lb, padX, padY, inner) = Letterbox(prep);       // letterbox 1600
         int lh = lb.Height, lw = lb.Width;
 
         // --- NCHW float: ultralytics ≡ BGR2RGB 후 블롭 ---
@@ -206,21 +206,23 @@ public sealed class EdgeDetector : IDisposable
             using var protoMat = new Mat(no, protoNM * side, MatType.CV_32FC1);
             Marshal.Copy(protoCopy, 0, protoMat.Data, protoCopy.Length);
             using var maskFlat = new Mat();
-            Cv2.Gemm(maskCoefMat, protoMat, 1.0, new Mat(), 0.0, maskFlat, GemmFlags.None);
+            using var noSrc3 = new Mat();
+            Cv2.Gemm(maskCoefMat, protoMat, 1.0, noSrc3, 0.0, maskFlat, GemmFlags.None);
 
             for (int ki = 0; ki < nKeep; ki++)
             {
-                using var proto32 = maskFlat.Row(ki).Clone();
+                using var row = maskFlat.Row(ki);
+                using var proto32 = row.Clone();
                 using var protoMap = proto32.Reshape(1, protoNM); // 160x160
                 SigmoidInPlace(protoMap);
                 using var up = new Mat();
                 Cv2.Resize(protoMap, up, new Size(lw, lh), 0, 0, InterpolationFlags.Linear); // letterbox 좌표계 1600²
-                // letterbox 크롭: pad_x/pad_y → [pad_x : 1600-pad_x]
+                // letterbox 크롭: pad_x/pad_y → [pad_x : pad_x+리사이즈 폭]
                 // bbox 밖을 0으로 둔 뒤 패딩을 잘라 원본 크기로 리샘플 (Ultralytics process_mask letterbox crop-and-resize)
                 Rect r = rects[idx[ki]] & new Rect(0, 0, lw, lh);   // bbox (letterbox 좌표)
                 using var origFull = new Mat(lh, lw, MatType.CV_32FC1, Scalar.All(0.0));
-                if (r.Width > 0 && r.Height > 0) up[r].CopyTo(origFull[r]);   // up: letterbox 좌표의 원본 값
-                Rect boxOrig = new Rect(padX, padY, lw - 2 * padX, lh - 2 * padY);   // == round(pad) 일치
+                if (r.Width > 0 && r.Height > 0) { using var upR = up[r]; using var fullR = origFull[r]; upR.CopyTo(fullR); }   // up: letterbox 좌표의 원본 값
+                Rect boxOrig = new Rect(padX, padY, inner.Width, inner.Height);     // 패딩 제외(오른쪽·아래 패딩이 1 더 클 수 있음)
                 using var crop = new Mat(origFull, boxOrig);               // 패딩 제외 영역 CV_32FC1
                 using var origMask = new Mat();
                 Cv2.Resize(crop, origMask, new Size(origW, origH), 0, 0, InterpolationFlags.Linear);

@@ -123,8 +123,9 @@ public class EditorForm : KryptonForm
         try
         {
             _bmp?.Dispose(); _mat?.Dispose();
-            _bmp = BitmapFromBytes(File.ReadAllBytes(ofd.FileName));
-            _mat = Cv2.ImRead(ofd.FileName, ImreadModes.Color);                 // BGR
+            var bytes = File.ReadAllBytes(ofd.FileName);
+            _bmp = BitmapFromBytes(bytes);
+            _mat = Cv2.ImDecode(bytes, ImreadModes.Color);                      // BGR (경로에 한글이 있어도 읽힘)
             foreach (var p in _polys) p.Occ = -1;
             _boxes.Clear();
             _btnDetect.Enabled = true;
@@ -1020,7 +1021,7 @@ public class EditorForm : KryptonForm
 
     private void txtLabel_TextChanged(object? s, EventArgs e)
     {
-        if (_sel >= 0) _polys[_sel].Label = _txtLabel.Text;
+        if (_sel >= 0) _polys[_sel].Label = _txtLabel.Text.Length > 0 ? _txtLabel.Text : null;   // 빈 칸 = 이름 없음(#번호 표시)
     }
 
     private void numCap_ValueChanged(object? s, EventArgs e)

@@ -92,7 +92,7 @@ public sealed class FtpService : IAccountDirectoryQuery
                 await WaitFileReady(newest);
                 try
                 {
-                    using var img = Cv2.ImRead(newest, ImreadModes.Color);
+                    using var img = Cv2.ImDecode(File.ReadAllBytes(newest), ImreadModes.Color);
                     if (!img.Empty()) { _sched.Log("[FTP] 수신 " + cam.Name + " ← " + Path.GetFileName(newest)); await _sched.ProcessFrameAsync(cam, img); }
                 }
                 catch (Exception ex) { _sched.Log("[FTP] 처리 실패: " + ex.Message); }

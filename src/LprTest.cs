@@ -43,6 +43,7 @@ namespace ParkingCapture
             P("모델 폴더: " + AppContext.BaseDirectory);
 
             Mat? frame = null;
+            EdgeDetector? det = null;
             try
             {
                 // 1) 프레임 확보 — 파일 또는 RTSP
@@ -57,11 +58,11 @@ namespace ParkingCapture
                 }
                 else
                 {
-                    if (!System.IO.File.Exists(src)) { P("✗ 파일을 찾을 수 없음: " + src); Finish(log); return; }
-                    frame = Cv2.ImRead(src, ImreadModes.Color);
+                    if (!System.IO.File.Exists(src)) { P("✗ 파일을 찾을 수 없음: " + src); Finish(log, pause); return; }
+                    frame = Cv2.ImDecode(File.ReadAllBytes(src), ImreadModes.Color);
                 }
                 swFrame.Stop();
-                if (frame == null || frame.Empty()) { P("✗ 프레임 로드 실패(빈 이미지)"); Finish(log); return; }
+                if (frame == null || frame.Empty()) { P("✗ 프레임 로드 실패(빈 이미지)"); Finish(log, pause); return; }
                 P($"프레임 크기: {frame.Width} x {frame.Height}");
                 P($"⏱ 프레임 취득(RTSP 접속+키프레임 대기 포함): {swFrame.ElapsedMilliseconds} ms");
 
@@ -74,7 +75,7 @@ namespace ParkingCapture
                 if (!lpr.Available)
                 {
                     P("  → plate_detect.onnx / plate_ocr.onnx / charset.txt 가 exe 옆에 있는지 확인하세요.");
-                    Finish(log); return;
+                    Finish(log, pause); return;
                 }
 
                 // 3) OCR 단독 성능 테스트 — plate_detect 없이 OCR 만
@@ -113,7 +114,6 @@ namespace ParkingCapture
                 long detMs = 0, recogMs = 0;
 
                 // (1) ★ 실운영 경로와 동일하게 YOLO 차량 탐지 → 차량별 번호판 판독
-                EdgeDetector? det = null;
                 try
                 {
                     if (System.IO.File.Exists(EdgeDetector.DefaultModelPath))
@@ -206,7 +206,7 @@ namespace ParkingCapture
                 P("결과 이미지(차량=주황/번호판=초록 박스): " + outPath);
             }
             catch (Exception ex) { P("✗ 오류: " + ex.Message); }
-            finally { frame?.Dispose(); }
+            finally { frame?.Dispose(); det?.Dispose(); }
 
             Finish(log, pause);
         }

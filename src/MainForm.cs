@@ -12,7 +12,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
     private CaptureScheduler? _scheduler;
     private readonly System.Windows.Forms.Timer _svcTimer = new() { Interval = 2500 };
     private readonly string _localIp = NetUtil.LocalIPv4();                               // 이 PC의 IPv4(담당 기준)
-    private bool _refreshingList;                                                          // ItemChecked 처리 중 재진입 방지
+    private bool _refreshingList;                                                          // 목록 다시 채우는 중: ItemChecked·선택 변경 처리 생략(재진입 방지)
     private Dictionary<long, List<string>> _assignedIps = new();                           // 카메라별 담당 IP 목록
     // 서버 최신 프레임 미리보기(캡처 중이면 이 PC의 실시간 프레임 표시)
     private readonly System.Windows.Forms.Timer _previewTimer = new() { Interval = 8000 };
@@ -38,7 +38,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
         picPreview.Paint += PicPreview_Paint;
         _previewTimer.Tick += async (_, _) => await PollServerPreviewAsync();
         _previewTimer.Start();
-        lvCameras.SelectedIndexChanged += async (_, _) => { UpdateSelectionButtons(); await PollServerPreviewAsync(); };
+        lvCameras.SelectedIndexChanged += async (_, _) => { if (_refreshingList) return; UpdateSelectionButtons(); await PollServerPreviewAsync(); };
         _healthTimer.Tick += async (_, _) => await RefreshCameraHealthAsync();
         _healthTimer.Start();
         Text = $"그린주차 현장 캡처 관리  ·  v{UpdateChecker.CurrentVersion}";
@@ -252,6 +252,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
     private void RefreshList()
     {
         _refreshingList = true;
+        var sel = Selected();                              // 다시 채운 뒤 같은 카메라를 다시 선택
         lvCameras.Items.Clear();
         foreach (var c in _cfg.Cameras)
         {
@@ -281,6 +282,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
             if (c.CameraId > 0 && (!c.IngestEnabled || c.LastFrameMinutes is null || c.LastFrameMinutes >= 3))
                 item.ForeColor = System.Drawing.Color.FromArgb(248, 113, 113);   // 빨강: 끊김/중지/수신없음
             lvCameras.Items.Add(item);
+            if (c == sel) item.Selected = true;
         }
         _refreshingList = false;
         StretchLastColumn();
@@ -671,7 +673,7 @@ public partial class MainForm : Krypton.Toolkit.KryptonForm
     // 창 닫힘: 캡처 중이면 중지하고 설정 저장
     private async void MainForm_FormClosing(object? sender, FormClosingEventArgs e)
     {
-        if (_scheduler is { Running: true }) await _scheduler.StopAsync();
+        if (_scheduler is { Running: true }) { e.Cancel = true; await _scheduler.StopAsync(); Close(); return; }   // 중지를 마친 뒤 다시 닫는다
         ConfigStore.Save(_cfg);
     }
 }

@@ -65,10 +65,10 @@ public static class SystemMetrics
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
             using var p = Process.Start(psi);
             if (p == null) return null;
-            string line = p.StandardOutput.ReadLine() ?? "";
-            p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEndAsync();        // 멈춘 도구도 5초 뒤 끊도록 기다림과 따로 읽는다
             if (!p.WaitForExit(5000)) { try { p.Kill(); } catch { } return null; }
             if (p.ExitCode != 0) return null;
+            string line = output.Result.Split('\n')[0];
             var f = line.Split(',').Select(s => double.TryParse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : double.NaN).ToArray();
             if (f.Length < 4 || f.Any(double.IsNaN)) return null;
             return new Gpu(f[0], f[2] > 0 ? Math.Round(100.0 * f[1] / f[2], 1) : 0, f[3]);

@@ -68,6 +68,7 @@ public static class UpdateChecker
                 log?.Invoke("델타 실패(" + dEx.Message + ") — 전체 다운로드로 전환");
                 deltaStaging = null;
             }
+            if (deltaStaging == "") return;
             string? zipPath;
             if (deltaStaging == null)
             {
@@ -126,6 +127,7 @@ public static class UpdateChecker
     /// 델타 전송 — 서버 매니페스트를 받아 로컬 exe 디렉터리와
     /// SHA256을 대조, 변경/누락된 파일만 받아 staging을 만든다. 받은 뒤 해시 검증.
     /// 서버 엔드포인트 없음/매니페스트 실패/대용량 변경이면 null을 반환해서 호출자가 전체 다운로드로 폴백한다.
+    /// 로컬 파일이 모두 같으면 빈 문자열 — 호출자는 아무 것도 안 한다.
     /// </summary>
     private static async Task<string?> TryBuildDeltaStagingAsync(string serverBaseUrl, AppVersionDto info, Action<string>? log)
     {
@@ -150,7 +152,7 @@ public static class UpdateChecker
             var local = await Sha256FileAsync(localPath);
             if (!local.Equals(f.Sha256, StringComparison.OrdinalIgnoreCase)) need.Add(f);
         }
-        if (need.Count == 0) return null; // 차이 없음 — 아무 것도 안 함
+        if (need.Count == 0) return ""; // 차이 없음 — 아무 것도 안 함
         long deltaBytes = 0;
         foreach (var f in need) deltaBytes += f.Size;
         if (deltaBytes > info.Size * 0.6) // 델타가 전체의 60%를 넘으면 그냥 전체가 더 낫다
@@ -226,6 +228,7 @@ public static class UpdateChecker
         string? staging = null;
         try { staging = await TryBuildDeltaStagingAsync(serverBaseUrl, info, log); }
         catch (Exception dEx) { log?.Invoke("[업데이트] 델타 실패(" + dEx.Message + ") — 전체 다운로드로 전환"); staging = null; }
+        if (staging == "") return;
         _applying = true; // 배치/종료 진행 중 재진입 차단
         try
         {
@@ -327,9 +330,9 @@ public static class UpdateChecker
             sb.AppendLine($"  xcopy /E /Y /I \"{backup}\\*\" \"{dir}\\\" >nul");
             sb.AppendLine($"  > \"{failedMarker}\" echo {version}");
             sb.AppendLine($"  sc start \"{SvcName}\" >nul 2>&1");
-            sb.AppendLine(") else (");
-            sb.AppendLine($"  if exist \"{failedMarker}\" del \"{failedMarker}\" >nul 2>&1");
             sb.AppendLine(")");
+            // 위 블록 안 goto 뒤엔 블록 밖처럼 한 줄씩 실행된다 — else 대신 따로 검사해야 방금 남긴 실패 표시가 지워지지 않는다
+            sb.AppendLine($"if defined HEALTHY if exist \"{failedMarker}\" del \"{failedMarker}\" >nul 2>&1");
         }
         else
         {

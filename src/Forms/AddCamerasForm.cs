@@ -38,6 +38,7 @@ public partial class AddCamerasForm : KryptonForm
         try
         {
             var cams = await new ServerClient(_server).GetLotCamerasAsync(_token, lot.Id);
+            if (cboLot.SelectedItem != lot) return;        // 기다리는 사이 다른 주차장을 골랐으면 그 불러오기가 채운다
             foreach (var c in cams)
             {
                 string ips = c.AssignedIps.Count == 0 ? "미지정(모든 PC)" : string.Join(", ", c.AssignedIps);

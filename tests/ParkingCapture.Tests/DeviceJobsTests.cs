@@ -299,6 +299,7 @@ public class DeviceJobsTests
         var img = Path.Combine(Path.GetTempPath(), "lprtest-nopause.bmp");
         File.WriteAllBytes(img, new Pic(200, 100).Bmp());
         RunLprTest($"\"{img}\" nopause", closeStdin: false);
+        RunLprTest($"\"{img}.없음.bmp\" nopause", closeStdin: false);             // 파일 없음으로 일찍 끝나도
     }
 
     // ================================================================ 폴리곤 편집기 [검출]
@@ -330,6 +331,21 @@ public class DeviceJobsTests
             Assert.Empty(boxes);
             int cap = spaces.Sum(s => s.Capacity);
             Assert.Equal($"검출 완료 — 차량 1대 · 점유 1/{cap}면 (가용 {cap - 1})", status.Text);
+
+            // 이름 있는 면을 고른 뒤 새로 그린(이름 없는) 면을 고르면: 빈 이름이 아니라 #새 로 보인다
+            const System.Reflection.BindingFlags bf = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+            var canvas = Find<WF.Control>(ed, "_canvas");
+            void Mouse(string ev, double x, double y)
+            {
+                var p = (System.Drawing.PointF)typeof(EditorForm).GetMethod("ToScreen", bf)!.Invoke(ed, new object[] { new System.Drawing.PointF((float)x, (float)y) })!;
+                typeof(WF.Control).GetMethod(ev, bf)!.Invoke(canvas, new object[] { new WF.MouseEventArgs(WF.MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0) });
+            }
+            void Click(double x, double y) { Mouse("OnMouseDown", x, y); Mouse("OnMouseUp", x, y); }
+            ((WF.ToolStripButton)Find<WF.ToolStrip>(ed, "_tools").Items["_btnDraw"]).PerformClick();
+            Click(900, 100); Click(1000, 100); Click(1000, 200); Mouse("OnMouseDoubleClick", 1000, 200);
+            Click(xs.Average(), ys.Average());
+            Click(950, 150);
+            Assert.StartsWith("선택: #새", Find<WF.Control>(ed, "_lblSel").Text);
         });
     }
 

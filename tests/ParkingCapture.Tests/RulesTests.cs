@@ -219,11 +219,12 @@ public class RulesTests
         await serve;
     }
 
-    // 무인 업데이트: 받기가 실패해도(체크섬 불일치) 다음 점검에서 다시 받는다.
+    // 무인 업데이트: 받기가 실패해도(체크섬 불일치) 다음 점검에서 다시 받는다. 이 PC 파일이 매니페스트와 모두 같으면 받지 않는다.
     [Fact]
     public async Task UpdateChecker_SilentCheck_RetriesAfterFailedDownload()
     {
         int port = DeviceJobsTests.FreePort(), downloads = 0;
+        string? manifest = null;
         using var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
@@ -234,8 +235,8 @@ public class RulesTests
                 var ctx = await http.GetContextAsync();
                 var path = ctx.Request.Url!.AbsolutePath;
                 if (path.EndsWith("app-download")) downloads++;
-                ctx.Response.StatusCode = path.EndsWith("app-manifest") ? 404 : 200;   // 델타 없음 → 전체 받기
-                var b = Encoding.UTF8.GetBytes(path.EndsWith("app-version") ? $"{{\"version\":\"98.0.0\",\"size\":2,\"sha256\":\"{new string('0', 64)}\"}}" : "zz");
+                ctx.Response.StatusCode = path.EndsWith("app-manifest") && manifest == null ? 404 : 200;   // 델타 없음 → 전체 받기
+                var b = Encoding.UTF8.GetBytes(path.EndsWith("app-version") ? $"{{\"version\":\"98.0.0\",\"size\":2,\"sha256\":\"{new string('0', 64)}\"}}" : path.EndsWith("app-manifest") ? manifest ?? "" : "zz");
                 ctx.Response.OutputStream.Write(b, 0, b.Length);
                 ctx.Response.Close();
             }
@@ -245,6 +246,29 @@ public class RulesTests
             await Assert.ThrowsAnyAsync<Exception>(() => UpdateChecker.CheckSilentAsync($"http://127.0.0.1:{port}", null, UpdateChecker.Relaunch.Gui));
             Assert.Equal(i, downloads);
         }
+        var dll = Path.Combine(AppContext.BaseDirectory, "OpenCvSharp.dll");
+        var sha = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(File.ReadAllBytes(dll))).Replace("-", "");
+        manifest = $"{{\"files\":[{{\"path\":\"OpenCvSharp.dll\",\"size\":{new FileInfo(dll).Length},\"sha256\":\"{sha}\"}}]}}";
+        await UpdateChecker.CheckSilentAsync($"http://127.0.0.1:{port}", null, UpdateChecker.Relaunch.Gui);
+        Assert.Equal(2, downloads);
+    }
+
+    // GPU 지표: nvidia-smi가 멈춰도 5초 뒤 끊고 null (장비 지표 루프가 멈추지 않는다)
+    [Fact]
+    public void GpuStat_StalledTool_GivesUpAfterTimeout()
+    {
+        var bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smi-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(bin, "nvidia-smi"), "#!/bin/sh\nsleep 60\n");
+        System.Diagnostics.Process.Start("chmod", $"+x \"{bin}/nvidia-smi\"")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var stat = Task.Run(SystemMetrics.GpuStat);
+            Assert.True(stat.Wait(TimeSpan.FromSeconds(20)), "GpuStat이 멈춘 도구를 기다림");
+            Assert.Null(stat.Result);
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(bin, true); }
     }
 
     // 출차 = 연속 스냅샷 사이 점유 감소 합 / 창 안 시간. 스냅샷 2개 전엔 null, 창 밖은 버림, 디스크에 유지.

@@ -63,6 +63,14 @@ public sealed partial class WindowJobsTests
                 var sent = Count(f, "사진 전송 완료");
                 await Task.Delay(5000);                                           // 주기 2초: 멈췄으면 더 보내지 않는다
                 Assert.Equal((sent, "▶ 시작", false), (Count(f, "사진 전송 완료"), Text(f, "btnStartStop"), GuiCaptureFlag.IsActive()));
+
+                Click(f, "btnStartStop_Click");                                   // 촬영 중에 창을 닫으면: 중지를 마친 뒤에 닫힌다
+                bool? stoppedFirst = null;
+                f.FormClosed += (_, _) => stoppedFirst = Count(f, "■ 중지") == 2 && !GuiCaptureFlag.IsActive();
+                f.Show();
+                f.Close();
+                await Until(() => stoppedFirst != null, "창 닫힘");
+                Assert.True(stoppedFirst);
             });
         }
         finally { Sync(() => Api.SaveCaptureSettingsAsync("cam-1001-key", "rtsp://127.0.0.1:8554/cam1001", true, 30, false)); }

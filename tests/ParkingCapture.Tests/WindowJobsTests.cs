@@ -54,6 +54,7 @@ public sealed partial class WindowJobsTests : IDisposable
     [Fact]
     public void AddCameras_FromLot_TakesServerSettings()
     {
+        bool switched = false;
         Ui(async () =>
         {
             using var f = await OpenMain();
@@ -70,7 +71,13 @@ public sealed partial class WindowJobsTests : IDisposable
             Assert.Equal(2, List(f).Items.Count);
         }, d =>
         {
-            if (d is AddCamerasForm a && Get<ListView>(a, "lvCams") is { Items.Count: > 0 } lv)
+            if (d is AddCamerasForm first && !switched)                             // 불러오는 중에 다른 주차장을 골랐다 되돌려도 섞이지 않는다
+            {
+                switched = true;
+                Get<ComboBox>(first, "cboLot").SelectedIndex = 1;
+                Get<ComboBox>(first, "cboLot").SelectedIndex = 0;
+            }
+            else if (d is AddCamerasForm a && Get<ListView>(a, "lvCams") is { Items.Count: > 0 } lv && !Text(a, "lblStatus").Contains("불러오는 중"))
             {
                 foreach (ListViewItem i in lv.Items) i.Checked = true;
                 Get<Button>(a, "btnOk").PerformClick();
@@ -93,10 +100,12 @@ public sealed partial class WindowJobsTests : IDisposable
             Assert.Equal(new[] { "● 정상", "⛔ 연동중지" }, List(f).Items.Cast<ListViewItem>().Select(i => i.SubItems[4].Text));
 
             c1.LastFrameMinutes = null;                                       // 15초 주기 갱신(타이머 Tick)
+            List(f).Items[0].Selected = true;
             var t = Get<WinTimer>(f, "_healthTimer");
             Assert.Equal((15000, true), (t.Interval, t.Enabled));
             Tick(t);
             await Until(() => c1.LastFrameMinutes == 0, "주기 갱신");
+            Assert.Equal((true, true), (List(f).Items[0].Selected, Get<Control>(f, "btnEdit").Enabled));   // 목록을 다시 채워도 선택은 남는다
         });
     }
 
